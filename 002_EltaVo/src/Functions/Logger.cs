@@ -83,5 +83,24 @@ namespace EltaVo.Functions
                 // Logging must never crash the app
             }
         }
+
+        /// <summary>
+        /// Log channels other than the per-server log.
+        /// </summary>
+        public enum Type
+        {
+            /// <summary>The Discord bot log (<see cref="DiscordBotLog"/>).</summary>
+            DISCORD
+        }
+
+        /// <summary>
+        /// Logs a message to the given channel's log.
+        /// </summary>
+        public static void Log(Type type, string message) => DiscordBotLog(message);
+
+        public static void LogError(string context, Exception ex, Type type)
+        {
+            Log(type, $"[ERROR] {context}: {ex.Message} -> {ex.StackTrace}");
+        }
     }
 }
