@@ -217,32 +217,4 @@ namespace EltaVo.Daemon
             return job;
         }
     }
-
-    public class MasterNodeBackupManifest
-    {
-        public int Version { get; set; } = 1;
-        public string AppVersion { get; set; } = string.Empty;
-        public DateTime CreatedAtUtc { get; set; }
-        public string NodeName { get; set; } = string.Empty;
-        public int UserCount { get; set; }
-        public int TeamCount { get; set; }
-        public string DbSha256 { get; set; } = string.Empty;
-    }
-
-    public class BackupExportResult
-    {
-        public bool Success { get; set; }
-        public string FilePath { get; set; } = string.Empty;
-        public string FileName { get; set; } = string.Empty;
-        public double FileSizeMB { get; set; }
-        public string? Error { get; set; }
-    }
-
-    public class BackupRestoreResult
-    {
-        public bool Success { get; set; }
-        public string Message { get; set; } = string.Empty;
-        public MasterNodeBackupManifest? Manifest { get; set; }
-        public string? Error { get; set; }
-    }
 }

@@ -270,7 +270,7 @@ namespace EltaVo.Daemon
                     File.WriteAllBytes(tempDbPath, dbBytes);
                     // The check runs on a temporary copy opened read-only, so a bad payload never
                     // touches the live database.
-                    using (var conn = new SqliteConnection($"Data Source={tempDbPath};Mode=ReadOnly;"))
+                    using (var conn = new SqliteConnection($"Data Source={tempDbPath};Mode=ReadOnly;Pooling=False;"))
                     {
                         conn.Open();
                         using var cmd = conn.CreateCommand();
@@ -511,5 +511,33 @@ namespace EltaVo.Daemon
             cs.CopyTo(outMs);
             return outMs.ToArray();
         }
+    }
+
+    public class MasterNodeBackupManifest
+    {
+        public int Version { get; set; } = 1;
+        public string AppVersion { get; set; } = string.Empty;
+        public DateTime CreatedAtUtc { get; set; }
+        public string NodeName { get; set; } = string.Empty;
+        public int UserCount { get; set; }
+        public int TeamCount { get; set; }
+        public string DbSha256 { get; set; } = string.Empty;
+    }
+
+    public class BackupExportResult
+    {
+        public bool Success { get; set; }
+        public string FilePath { get; set; } = string.Empty;
+        public string FileName { get; set; } = string.Empty;
+        public double FileSizeMB { get; set; }
+        public string? Error { get; set; }
+    }
+
+    public class BackupRestoreResult
+    {
+        public bool Success { get; set; }
+        public string Message { get; set; } = string.Empty;
+        public MasterNodeBackupManifest? Manifest { get; set; }
+        public string? Error { get; set; }
     }
 }

@@ -47,12 +47,19 @@ namespace EltaVo.Daemon
             var spec = new { openapi = version, info = info, servers = servers, components = components, security = security, paths = paths };
             // The document is rebuilt and serialized on every request, with indentation for
             // readability.
-            byte[] data = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(spec, new JsonSerializerOptions { WriteIndented = true }));
+            byte[] data = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(spec, new JsonSerializerOptions { WriteIndented = true, PropertyNamingPolicy = new SpecNamingPolicy() }));
             response.ContentType = "application/json; charset=utf-8";
             response.StatusCode = 200;
             response.ContentLength64 = data.Length;
             response.OutputStream.Write(data, 0, data.Length);
             response.Close();
+        }
+
+        // C# names cannot be "in" or "200": the members are written in_ and _200 and the
+        // underscores are dropped here. Dictionary keys (the paths) are left as they are.
+        private sealed class SpecNamingPolicy : JsonNamingPolicy
+        {
+            public override string ConvertName(string name) => name.Trim('_');
         }
 
         public static void ServeSwaggerUi(HttpListenerResponse response)
