@@ -16,7 +16,7 @@ namespace EltaVo
         /// unknown, not started, has no usable query port, has no query method, or the query
         /// throws.
         /// </summary>
-        public static async Task<List<Dictionary<string, object>>> GetPlayersAsync(string serverId)
+        public static async Task<List<Dictionary<string, object>>> GetServerPlayersAsync(string serverId)
         {
             var results = new List<Dictionary<string, object>>();
 

@@ -16,7 +16,7 @@ namespace EltaVo
     /// </summary>
     public static partial class GameManager
     {
-        public static async Task RefreshPlayers(ServerTable server)
+        public static async Task QueryServerAsync(ServerTable server)
         {
             if (server == null || server.Status != "Started")
                 return;
@@ -62,10 +62,10 @@ namespace EltaVo
         {
             // The list entry is looked up again by ID rather than updated through the passed
             // object, and is skipped if it has since been removed.
-            lock (Main.Servers)
+            lock (Servers)
             {
                 // Use a case-insensitive match for safety when comparing IDs
-                ServerTable found = Main.Servers.FirstOrDefault(x => string.Equals(x.ID, server.ID, StringComparison.OrdinalIgnoreCase));
+                ServerTable found = Servers.FirstOrDefault(x => string.Equals(x.ID, server.ID, StringComparison.OrdinalIgnoreCase));
                 if (found != null)
                     found.Players = players;
             }

@@ -12,7 +12,7 @@ namespace EltaVo
 {
     public static partial class GameManager
     {
-        public static async Task StartServerAsync(string serverId)
+        public static async Task StartServer(string serverId)
         {
             if (serverId.StartsWith("DEMO"))
             {
@@ -22,7 +22,7 @@ namespace EltaVo
             // A non-numeric ID makes this throw before the try block, so the exception reaches the
             // caller and the server status stays unchanged.
             int index = int.Parse(serverId);
-            var serverTable = Servers.FirstOrDefault((ServerTable s) => s.ServerID == serverId);
+            var serverTable = Servers.FirstOrDefault((ServerTable s) => s.ID == serverId);
             if (serverTable == null)
             {
                 return;
@@ -56,8 +56,6 @@ namespace EltaVo
                     Logger.Log(serverId, $"[ERROR] Game module '{cfg.ServerGame}' not found");
                     return;
                 }
-
-                _ = Task.Run(() => gameServer.Start());
 
                 // Run installation integrity check (verification/repair before start)
                 bool needsRepair = false;
@@ -171,7 +169,7 @@ namespace EltaVo
                     AttachProcessExitHandler(serverId, process);
 
                     Logger.Log(serverId, $"Server started successfully (PID: {process.Id})");
-                    DiscordBot.Bot.BroadcastServerAlert(serverId, "🟢 Server Online", "STARTED", Color.Green);
+                    EltaVo.DiscordBot.Bot.BroadcastServerAlert(serverId, "🟢 Server Online", "STARTED", Color.Green);
 
 
                     // Webhook Alert
@@ -193,7 +191,7 @@ namespace EltaVo
 
                     // Query info is refreshed in the background and not awaited, so it does not
                     // delay the return.
-                    _ = Task.Run(() => UpdateA2SInfo(serverId));
+                    _ = Task.Run(() => QueryServerAsync(serverTable));
                 }
                 else
                 {

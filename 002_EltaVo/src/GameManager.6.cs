@@ -15,7 +15,7 @@ namespace EltaVo
         /// Returns true only when the update process, or its single retry, exits with code 0, or
         /// when no process was returned. Demo ids succeed without doing anything.
         /// </summary>
-        public static async Task<bool> UpdateServerAsync(string serverId, bool validate)
+        public static async Task<bool> UpdateServer(string serverId, bool validate = true)
         {
             // Check whether it is demo mode
             if (serverId.StartsWith("DEMO"))
@@ -24,7 +24,7 @@ namespace EltaVo
             // Convert server id
             int id = int.Parse(serverId);
             // Get server table
-            ServerTable svTable = Servers.FirstOrDefault(s => s.ServerID == serverId);
+            ServerTable svTable = Servers.FirstOrDefault(s => s.ID == serverId);
             if (svTable == null)
                 return false;
 

@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using EltaVo.DiscordBot;
 using EltaVo.Functions;
-using EltaVo.Functions.Interfaces;
 using EltaVo.GameServer.Data;
 using EltaVo.Images;
 using EltaVo.Plugins;

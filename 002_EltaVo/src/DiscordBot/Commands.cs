@@ -362,6 +362,11 @@ namespace EltaVo.DiscordBot
                 if (cleanContent.StartsWith(prefix)) commandText = cleanContent.Substring(prefix.Length).Trim();
                 else if (cleanContent.StartsWith("/")) commandText = cleanContent.Substring(1).Trim();
                 else commandText = cleanContent;
+                // The alias words the guild branch strips ("!56k start 1", "/gsm stop 2") are dropped
+                // here too; a bare alias asks for help.
+                var aliasParts = commandText.Split(' ', 2);
+                if (new[] { "56kgsm", "56k", "bravania", "gsm" }.Contains(aliasParts[0].ToLowerInvariant()))
+                    commandText = aliasParts.Length > 1 ? aliasParts[1].Trim() : "help";
             }
             else if (!string.IsNullOrEmpty(cleanContent))
             {
@@ -653,7 +658,10 @@ namespace EltaVo.DiscordBot
                 .WithTitle($"📋 Provisioned Game Servers ({activeCount}/{servers.Count} Online)")
                 .WithColor(activeCount > 0 ? new Color(232, 160, 32) : new Color(56, 189, 248));
 
-            foreach (var server in servers)
+            // Discord refuses an embed with more than 25 fields, so only the first 25 servers are listed.
+            if (servers.Count > 25)
+                embed.WithDescription($"Showing the first 25 of {servers.Count} servers. Use `/status <id>` for the others.");
+            foreach (var server in servers.Take(25))
             {
                 bool isRunning = server.Status == "Started";
                 // Starting, Updating and Stopping show yellow. Any other non-Started status shows
