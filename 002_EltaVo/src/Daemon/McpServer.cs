@@ -175,21 +175,22 @@ namespace EltaVo.Daemon
         /// </summary>
         private static async Task HandleToolCall(HttpListenerResponse response, object? id, JsonElement @params)
         {
-            // If params is Undefined, TryGetProperty throws InvalidOperationException outside the
-            // try below, so a tools/call without params escapes this method.
-            string toolName = @params.TryGetProperty("name", out var nameEl) ? nameEl.GetString() ?? string.Empty : string.Empty;
-            JsonElement arguments = @params.TryGetProperty("arguments", out var argsEl) ? argsEl : default;
-
-            string serverId = string.Empty;
-            // serverId is read only when arguments is an object; a non-string serverId makes
-            // GetString throw, which the catch below reports.
-            if (arguments.ValueKind == JsonValueKind.Object && arguments.TryGetProperty("serverId", out var idVal))
-            {
-                serverId = idVal.GetString() ?? string.Empty;
-            }
-
+            string toolName = string.Empty;
             try
             {
+                // If params is Undefined (a tools/call without params), TryGetProperty throws
+                // InvalidOperationException, which the catch below reports.
+                toolName = @params.TryGetProperty("name", out var nameEl) ? nameEl.GetString() ?? string.Empty : string.Empty;
+                JsonElement arguments = @params.TryGetProperty("arguments", out var argsEl) ? argsEl : default;
+
+                string serverId = string.Empty;
+                // serverId is read only when arguments is an object; a non-string serverId makes
+                // GetString throw, which the catch below reports.
+                if (arguments.ValueKind == JsonValueKind.Object && arguments.TryGetProperty("serverId", out var idVal))
+                {
+                    serverId = idVal.GetString() ?? string.Empty;
+                }
+
                 switch (toolName)
                 {
                     case "list_servers":
