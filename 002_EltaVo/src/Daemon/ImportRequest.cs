@@ -6,7 +6,7 @@ namespace EltaVo.Daemon
     /// Outcome of an import; the shown code does not check that ServerId and Error agree with
     /// Success.
     /// </summary>
-    public sealed record ImportResult(bool Success, string? ServerId, string? Error);
+    public sealed record ImportResult(bool Success, string? ServerId, string? Error = null);
 
     /// <summary>
     /// Settings for importing a custom server. Several properties share backing fields with the
