@@ -79,7 +79,7 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
     {
         try
         {
-            await GameManager.LoadPlugins(silent: true);
+            await GameManager.LoadPlugins(shouldAwait: true);
             EltaVo.Daemon.CloudUplinkClient.Instance.Start();
         }
         catch (Exception ex)

@@ -527,7 +527,7 @@ namespace EltaVo
                 string backupsDir = ServerPath.GetBackups(_serverId);
                 var ofd = new Microsoft.Win32.OpenFileDialog
                 {
-                    InitialDirectory = Directory.Exists(backupsDir) ? backupsDir : MainWindow.BRAVANIA_PATH,
+                    InitialDirectory = Directory.Exists(backupsDir) ? backupsDir : GameManager.BRAVANIA_PATH,
                     Filter = "TELROVEL-GSM Backup (*.zip)|*.zip|All Files (*.*)|*.*",
                     Title = "Select Backup File to Restore"
                 };
