@@ -9,6 +9,7 @@ namespace EltaVo
     public partial class ConsolePage : Page
     {
         public string? CurrentServerId { get; private set; }
+        private ServerConsole? _console;
 
         public ConsolePage()
         {
@@ -19,6 +20,9 @@ namespace EltaVo
         {
             CurrentServerId = serverId;
             LogTextBox.Clear();
+            // New lines of the shown server's console stream in through UpdateServerLog.
+            if (_console != null) _console.OutputAdded -= UpdateServerLog;
+            _console = null;
 
             // Only numeric ids are looked up; a non-numeric id still becomes current but the log
             // stays empty.
@@ -27,6 +31,8 @@ namespace EltaVo
                 var meta = GameManager.GetServerMetadata(id);
                 if (meta != null && meta.ServerConsole != null)
                 {
+                    _console = meta.ServerConsole;
+                    _console.OutputAdded += UpdateServerLog;
                     LogTextBox.Text = meta.ServerConsole.Get();
                     // Moving the caret to the end keeps the TextBox from pulling the view back to
                     // the top when the outer ScrollViewer scrolls to the end.

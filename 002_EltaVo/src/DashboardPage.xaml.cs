@@ -105,9 +105,9 @@ namespace EltaVo
                         var meta = GameManager.GetServerMetadata(id);
                         if (meta != null)
                         {
-                            // Both Started and Starting are checked, so a process that dies during
-                            // startup is also reset.
-                            if ((meta.ServerStatus == ServerStatus.Started || meta.ServerStatus == ServerStatus.Starting))
+                            // Only Started is checked: a server stays Starting with no process
+                            // while its start (repair, update, launch) runs.
+                            if (meta.ServerStatus == ServerStatus.Started)
                             {
                                 if (meta.Process == null || meta.Process.HasExited)
                                 {

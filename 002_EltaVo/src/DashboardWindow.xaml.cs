@@ -65,6 +65,7 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
         _pageService.SetPage<SettingsPage>();
         _pageService.SetPage<ModManagerPage>();
         _pageService.SetPage<ServerSettingsPage>();
+        _pageService.SetPage<HelpPage>();
         
         RootNavigation.SetPageService(_pageService);
 
@@ -80,6 +81,7 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
         try
         {
             await GameManager.LoadPlugins(shouldAwait: true);
+            EltaVo.Daemon.ApiServer.Start();
             EltaVo.Daemon.CloudUplinkClient.Instance.Start();
         }
         catch (Exception ex)
@@ -301,6 +303,7 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
         }
         catch { }
 
+        EltaVo.Daemon.ApiServer.Stop();
         System.Windows.Application.Current.Shutdown();
     }
 
