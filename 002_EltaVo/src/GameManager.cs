@@ -84,6 +84,7 @@ namespace EltaVo
             string serverPath = Path.GetFullPath(ServerPath.GetServersServerFiles(serverId)).TrimEnd('\\', '/');
             string cachedProcName = ServerCache.GetProcessName(serverId);
             string pluginStartProcName = string.Empty;
+            string startFullPath = string.Empty;
 
             try
             {
@@ -101,6 +102,9 @@ namespace EltaVo
                     if (!string.IsNullOrWhiteSpace(startPath))
                     {
                         pluginStartProcName = Path.GetFileNameWithoutExtension(startPath);
+                        // A server run from its own folder (an imported custom server) names its
+                        // executable by full path.
+                        if (Path.IsPathRooted(startPath)) startFullPath = Path.GetFullPath(startPath);
                     }
                 }
             }
@@ -124,6 +128,11 @@ namespace EltaVo
                         return true;
                     }
 
+                    if (fullPath.Equals(startFullPath, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return true;
+                    }
+
                     // Execution belongs to a different user directory (e.g. system-wide executable or non-server folder)
                     string procName = p.ProcessName;
                     // A process named like the plugin's start executable but running from
@@ -142,6 +151,7 @@ namespace EltaVo
                             procName.Equals("node", StringComparison.OrdinalIgnoreCase) ||
                             procName.Equals("php", StringComparison.OrdinalIgnoreCase) ||
                             procName.Equals("python", StringComparison.OrdinalIgnoreCase) ||
+                            procName.Equals("powershell", StringComparison.OrdinalIgnoreCase) ||
                             procName.Equals("cmd", StringComparison.OrdinalIgnoreCase))
                         {
                             return true;

@@ -112,6 +112,33 @@ public class CoreTests
     }
 
     [Fact]
+    public async Task CustomServerRunFromItsOwnFolderIsKnownAsTheServersProcess()
+    {
+        using var root = new TempServersRoot();
+        var config = new ServerConfig { ServerGame = CUSTOM.FullName, ServerParam = "30" };
+        config.CreateServerDirectory();
+        // An imported custom server keeps running from its original folder, outside serverfiles.
+        string exe = Path.Combine(root.Root, "elsewhere", "server.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+        File.Copy("/bin/sleep", exe);
+        new CustomSettings { Executable = exe }.Save(config.ServerID);
+
+        dynamic module = Class.Get(CUSTOM.FullName, config, GameManager.PluginsList);
+        Process process = await module.Start();
+        try
+        {
+            Assert.True(GameManager.IsValidServerProcess(process, config.ServerID, module));
+            using var other = Process.Start("/bin/sleep", "30");
+            Assert.False(GameManager.IsValidServerProcess(other, config.ServerID, module));
+            other.Kill();
+        }
+        finally
+        {
+            process.Kill(true);
+        }
+    }
+
+    [Fact]
     public void BotRepliesAreBuiltFromTheServerList()
     {
         for (int i = 1; i <= 30; i++)
