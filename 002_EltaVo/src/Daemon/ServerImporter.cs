@@ -137,7 +137,7 @@ public static class ServerImporter
     /// </summary>
     private static async Task<ImportResult> ImportDetectedDayZServer(ServerConfig config, string exe, string workDir, ImportRequest req)
     {
-        config.ServerGame = "DayZ Dedicated Server";
+        config.ServerGame = "DayZ Server";
         
         string hostname = null;
         string map = "dayzOffline.chernarusplus";
@@ -502,7 +502,7 @@ public static class ServerImporter
             {
                 OriginalId = dirName,
                 FolderPath = serverDir,
-                Game = "DayZ Dedicated Server",
+                Game = "DayZ Server",
                 Name = name,
                 Port = port,
                 QueryPort = queryPort,
@@ -624,8 +624,12 @@ public static class ServerImporter
                 // whatever the game.
                 config.ServerPort = !string.IsNullOrWhiteSpace(server.Port) ? server.Port : "2302";
                 config.ServerQueryPort = !string.IsNullOrWhiteSpace(server.QueryPort) ? server.QueryPort : "27016";
-                config.ServerParam = server.Game == "DayZ Dedicated Server" ? "-config=serverDZ.cfg -adminlog -freezecheck -dologs -profiles=profiles" : "";
+                config.ServerParam = server.Game == "DayZ Server" ? "-config=serverDZ.cfg -adminlog -freezecheck -dologs -profiles=profiles" : "";
                 config.CreateEltaVoConfig();
+                if (server.Game == CUSTOM.FullName)
+                {
+                    new CustomSettings { Executable = FindLaunchers(server.FolderPath).FirstOrDefault() ?? string.Empty, WorkingDirectory = server.FolderPath }.Save(config.ServerID);
+                }
             }
 
             string sourceCustomMeta = Path.Combine(server.FolderPath, "CustomServer.json");
