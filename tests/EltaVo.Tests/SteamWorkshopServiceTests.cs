@@ -59,9 +59,6 @@ public class SteamWorkshopServiceTests
         var item = Assert.Single(items);
         Assert.Equal("1559212036", item.PublishedFileId);
         Assert.Equal("CF", item.Title);
-        Assert.Equal("Community Framework", item.Description);
-        Assert.Equal(1048576, item.FileSize);
-        Assert.Equal(900000, item.Subscriptions);
     }
 
     [Fact]
@@ -90,8 +87,6 @@ public class SteamWorkshopServiceTests
             var item = Assert.Single(items);
             Assert.Equal("1564026768", item.PublishedFileId);
             Assert.Equal("Community Online Tools", item.Title);
-            Assert.Equal("Admin tools", item.Description);
-            Assert.Equal(2048, item.FileSize);
         }
         finally
         {

@@ -14,10 +14,6 @@ namespace EltaVo.Functions
     {
         public string PublishedFileId { get; set; } = string.Empty;
         public string Title { get; set; } = string.Empty;
-        public string Description { get; set; } = string.Empty;
-        public string PreviewUrl { get; set; } = string.Empty;
-        public long FileSize { get; set; }
-        public long Subscriptions { get; set; }
     }
 
     /// <summary>
@@ -176,15 +172,10 @@ namespace EltaVo.Functions
                     continue;
                 }
 
-                string description = ReadString(item, "description");
                 items.Add(new WorkshopItemDetails
                 {
                     PublishedFileId = id,
-                    Title = ReadString(item, "title"),
-                    Description = description.Length > 0 ? description : ReadString(item, "file_description"),
-                    PreviewUrl = ReadString(item, "preview_url"),
-                    FileSize = ReadLong(item, "file_size"),
-                    Subscriptions = ReadLong(item, "subscriptions")
+                    Title = ReadString(item, "title")
                 });
             }
             return items;
