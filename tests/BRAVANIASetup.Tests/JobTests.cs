@@ -27,7 +27,7 @@ namespace BRAVANIA.Setup.Tests
         [Fact]
         public void Update_ReplacesProgramFiles_AndKeepsTheProgramsData()
         {
-            MakePayload(("telrovel-gsm.exe", "v1"), ("old.dll", "old"));
+            MakePayload(("telrovel-gsm.exe", "v1"), ("old.dll", "old"), ("plugins/old/x.dll", "x"));
             Install();
             var data = Path.Combine(InstallDir, "servers", "1", "configs", "EltaVo.cfg");
             Directory.CreateDirectory(Path.GetDirectoryName(data)!);
@@ -38,6 +38,7 @@ namespace BRAVANIA.Setup.Tests
 
             Assert.Equal("v2", File.ReadAllText(Path.Combine(InstallDir, "telrovel-gsm.exe")));
             Assert.False(File.Exists(Path.Combine(InstallDir, "old.dll")));
+            Assert.False(Directory.Exists(Path.Combine(InstallDir, "plugins")));
             Assert.Equal("name=\"mine\"", File.ReadAllText(data));
         }
 

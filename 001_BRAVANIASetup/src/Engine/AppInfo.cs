@@ -8,7 +8,7 @@ namespace BRAVANIA.Setup.Engine
         /// <summary>The program the payload installs, the one shortcuts, autostart and the firewall point at.</summary>
         public const string ExeName = "telrovel-gsm.exe";
 
-        /// <summary>The version this setup installs: the setup's own assembly version, e.g. "1.0.0".</summary>
+        /// <summary>The version this setup installs: the setup's assembly version, which is the program's, e.g. "0.1.3".</summary>
         public static string Version { get; } = typeof(AppInfo).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
     }
 }

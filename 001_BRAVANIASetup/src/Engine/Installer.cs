@@ -133,10 +133,13 @@ namespace BRAVANIA.Setup.Engine
                 File.Copy(self, uninstaller, overwrite: true);
             installed.Add(UninstallerName);
 
-            // Program files the previous version had and this one doesn't are removed; anything
-            // the old list doesn't name is the program's data and stays.
-            foreach (var stale in previous.Except(installed, StringComparer.OrdinalIgnoreCase))
-                TryDelete(Path.Combine(dir, stale));
+            // Program files the previous version had and this one doesn't are removed, with the
+            // folders they leave empty; anything the old list doesn't name is the program's data and stays.
+            var stale = previous.Except(installed, StringComparer.OrdinalIgnoreCase).ToList();
+            foreach (var file in stale)
+                TryDelete(Path.Combine(dir, file));
+            foreach (var folder in EmptiedFolders(dir, stale))
+                TryDelete(folder);
             File.WriteAllLines(Path.Combine(dir, ManifestName), installed);
 
             var exe = Path.Combine(dir, AppInfo.ExeName);
@@ -175,6 +178,21 @@ namespace BRAVANIA.Setup.Engine
                 .Where(l => IsInside(Path.GetFullPath(Path.Combine(dir, l)), dir)).ToList();
         }
 
+        /// <summary>
+        /// The folders <paramref name="files"/> lived in and their parents inside <paramref name="dir"/>,
+        /// deepest first, each given only when empty once the ones below it have gone.
+        /// </summary>
+        internal static IEnumerable<string> EmptiedFolders(string dir, IEnumerable<string> files)
+        {
+            var folders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var file in files)
+                for (var d = Path.GetDirectoryName(Path.Combine(dir, file)); d is not null && IsInside(d, dir); d = Path.GetDirectoryName(d))
+                    folders.Add(d);
+            foreach (var folder in folders.OrderByDescending(f => f.Length))
+                if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any())
+                    yield return folder;
+        }
+
         internal static bool IsInside(string path, string dir) =>
             path.StartsWith(Path.TrimEndingDirectorySeparator(dir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
@@ -183,10 +201,11 @@ namespace BRAVANIA.Setup.Engine
             try
             {
                 if (File.Exists(path)) File.Delete(path);
+                else if (Directory.Exists(path)) Directory.Delete(path);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                SetupLog.Warn($"Couldn't remove the old file {path}: {ex.Message}");
+                SetupLog.Warn($"Couldn't remove the old {path}: {ex.Message}");
             }
         }
     }

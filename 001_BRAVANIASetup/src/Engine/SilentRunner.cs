@@ -23,7 +23,7 @@ namespace BRAVANIA.Setup.Engine
                         SetupLog.Warn("Silent uninstall: nothing is installed");
                         return 1;
                     }
-                    var removed = Uninstaller.Uninstall(dir, purge: false, progress, CancellationToken.None);
+                    var removed = Uninstaller.Uninstall(dir, purge: false, progress, CancellationToken.None, launcherWaits: args.FromTemp);
                     return removed.Failures.Count == 0 ? 0 : 1;
                 }
 

@@ -22,6 +22,9 @@ namespace BRAVANIA.Setup.Engine
     /// </summary>
     internal static class Uninstaller
     {
+        // The launching uninstaller that Uninstall left for ScheduleSelfDelete, if any.
+        private static string? _launcherLeft;
+
         /// <summary>Whether this running executable lives in <paramref name="dir"/> (or below it).</summary>
         public static bool IsRunningFrom(string dir)
         {
@@ -51,15 +54,20 @@ namespace BRAVANIA.Setup.Engine
 
         /// <summary>
         /// Run by the temporary copy as it exits: a hidden command prompt waits a moment for this
-        /// process to end and then deletes the copy. Failing that, the copy is left in the temp folder.
+        /// process (and the uninstaller that launched it and waits for its exit code) to end, then
+        /// deletes the copy, that launcher if Uninstall left it, and then its folder if that is empty.
+        /// Failing that, the copy is left in the temp folder.
         /// </summary>
         public static void ScheduleSelfDelete()
         {
             var self = Environment.ProcessPath;
             if (self is null) return;
+            var command = $"/c ping 127.0.0.1 -n 3 > nul & del /f /q \"{self}\"";
+            if (_launcherLeft is not null)
+                command += $" & del /f /q \"{_launcherLeft}\" & rmdir \"{Path.GetDirectoryName(_launcherLeft)}\"";
             try
             {
-                var psi = new ProcessStartInfo("cmd.exe", $"/c ping 127.0.0.1 -n 3 > nul & del /f /q \"{self}\"")
+                var psi = new ProcessStartInfo("cmd.exe", command)
                 {
                     UseShellExecute = false,
                     CreateNoWindow = true,
@@ -78,8 +86,12 @@ namespace BRAVANIA.Setup.Engine
         /// the install recorded and the folders they leave empty. Without <paramref name="purge"/>
         /// whatever else is in the folder (the program's servers, configs, backups, logs) stays and
         /// is named in <see cref="UninstallResult.KeptDataDir"/>; with it the whole folder goes.
+        /// <paramref name="launcherWaits"/> is set by the silent temporary copy, whose launcher (the
+        /// folder's uninstaller) waits for its exit code: that file can't go while it runs, which is
+        /// no failure, and <see cref="ScheduleSelfDelete"/> removes it once it has exited.
         /// </summary>
-        public static UninstallResult Uninstall(string dir, bool purge, IProgress<InstallProgress> progress, CancellationToken token)
+        public static UninstallResult Uninstall(string dir, bool purge, IProgress<InstallProgress> progress, CancellationToken token,
+                                                bool launcherWaits = false)
         {
             dir = Path.GetFullPath(dir);
             SetupLog.Info($"Uninstalling from {dir} (purge: {purge})");
@@ -98,22 +110,19 @@ namespace BRAVANIA.Setup.Engine
                 notes.Add($"No list of installed files was found in {dir}, so no program files were removed.");
             files.Add(Installer.ManifestName);
 
+            var launcher = launcherWaits ? Path.Combine(dir, Installer.UninstallerName) : null;
             for (int i = 0; i < files.Count; i++)
             {
                 token.ThrowIfCancellationRequested();
                 progress.Report(new InstallProgress(0.1 + 0.8 * i / files.Count, "Removing program files", files[i]));
                 var path = Path.Combine(dir, files[i]);
-                if (File.Exists(path)) Remove(path, () => File.Delete(path), failures);
+                if (File.Exists(path)) Remove(path, () => File.Delete(path), path == launcher ? new List<string>() : failures);
             }
+            _launcherLeft = launcher is not null && File.Exists(launcher) ? launcher : null;
 
             // Folders the program files lived in (and their parents), deepest first, removed only once empty.
-            var folders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var file in files)
-                for (var d = Path.GetDirectoryName(Path.Combine(dir, file)); d is not null && Installer.IsInside(d, dir); d = Path.GetDirectoryName(d))
-                    folders.Add(d);
-            foreach (var folder in folders.OrderByDescending(f => f.Length))
-                if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any())
-                    Remove(folder, () => Directory.Delete(folder), failures);
+            foreach (var folder in Installer.EmptiedFolders(dir, files))
+                Remove(folder, () => Directory.Delete(folder), failures);
 
             token.ThrowIfCancellationRequested();
             string? kept = null;
@@ -122,11 +131,11 @@ namespace BRAVANIA.Setup.Engine
                 progress.Report(new InstallProgress(0.9, "Removing servers, configs and backups", dir));
                 DeleteTree(dir, failures);
             }
-            else if (Directory.EnumerateFileSystemEntries(dir).Any())
+            else if (Directory.EnumerateFileSystemEntries(dir).Any(e => e != _launcherLeft))
             {
                 kept = dir;
             }
-            else
+            else if (_launcherLeft is null)
             {
                 Remove(dir, () => Directory.Delete(dir), failures);
             }
