@@ -6,7 +6,7 @@ namespace EltaVo.Views
     /// Modal prompt for the Steam Guard code SteamCMD waits for. Cancel (or Esc) closes it with
     /// DialogResult false.
     /// </summary>
-    public partial class SteamGuardWindow : Window
+    public partial class SteamGuardWindow : Wpf.Ui.Controls.FluentWindow
     {
         public string SteamGuardCode { get; private set; } = string.Empty;
 
