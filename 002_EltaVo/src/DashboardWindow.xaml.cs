@@ -304,6 +304,7 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
         catch { }
 
         EltaVo.Daemon.ApiServer.Stop();
+        EltaVo.Daemon.CloudUplinkClient.Instance.Stop();
         System.Windows.Application.Current.Shutdown();
     }
 

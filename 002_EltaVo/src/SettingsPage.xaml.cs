@@ -79,8 +79,15 @@ namespace EltaVo
                 PasswordBox_SteamPassword.Password = "";
                 ShowSteamUser();
 
-                AppConfig.CloudHubUrl = TextBox_CloudHubUrl.Text.Trim();
-                AppConfig.CloudNodeName = TextBox_CloudNodeName.Text.Trim();
+                string hubUrl = TextBox_CloudHubUrl.Text.Trim(), nodeName = TextBox_CloudNodeName.Text.Trim();
+                bool uplinkChanged = hubUrl != AppConfig.CloudHubUrl || nodeName != AppConfig.CloudNodeName;
+                AppConfig.CloudHubUrl = hubUrl;
+                AppConfig.CloudNodeName = nodeName;
+                // A running uplink keeps the URL and name it started with until restarted.
+                if (uplinkChanged && AppConfig.CloudSyncEnabled)
+                {
+                    CloudUplinkClient.Instance.Restart();
+                }
                 AppConfig.MasterNodeEnabled = Toggle_MasterNode.IsChecked == true;
 
                 ApplicationThemeManager.Apply(dark ? ApplicationTheme.Dark : ApplicationTheme.Light, Wpf.Ui.Controls.WindowBackdropType.Mica, true);
@@ -117,6 +124,10 @@ namespace EltaVo
                 AppConfig.CloudNodeName = nodeName;
                 TextBox_PairingCode.Clear();
                 ShowPairingState();
+                if (AppConfig.CloudSyncEnabled)
+                {
+                    CloudUplinkClient.Instance.Restart();
+                }
 
                 string workspace = string.IsNullOrWhiteSpace(result.WorkspaceEmail) ? "" : $"\nWorkspace: {result.WorkspaceEmail}";
                 AppDialog.Show($"This node is paired as '{result.NodeName ?? nodeName}' (node {result.NodeId}).{workspace}",
