@@ -42,6 +42,46 @@ public class ForgeCompiledServerTests
     }
 
     [Fact]
+    public void EmptiedPortBoxSavesTheRecipesPort()
+    {
+        using var root = new TempServersRoot();
+        var recipe = ServerForgeCatalog.FindById("fivem");
+        var config = new ServerConfig();
+        config.CreateServerDirectory();
+        var server = ServerForgeCatalog.Get(recipe.FullName, config);
+
+        // As the compiler window saves a blank port box.
+        server.SetPort("");
+        config.ServerPort = config.GetAvailablePort(server.Port, server.PortIncrements);
+        config.SetData(recipe.FullName, "Forge Test", server);
+        server.CreateServerCFG();
+
+        Assert.Equal(recipe.DefaultPort, config.ServerPort);
+        Assert.Contains($"endpoint_add_tcp \"0.0.0.0:{recipe.DefaultPort}\"",
+            File.ReadAllText(ServerPath.GetServersServerFiles(config.ServerID, "cfx-server-data", "server.cfg")));
+    }
+
+    [Fact]
+    public void MariaDbRecipesInitialiseStartAndFillTheirDatabasesInTheBuild()
+    {
+        using var root = new TempServersRoot();
+        var config = new ServerConfig();
+
+        string script = new ForgeCompiledServer(config, ServerForgeCatalog.FindById("azerothcore")).BuildInstallScript([]);
+        foreach (var part in new[] { "if (-not (Test-Path (Join-Path ", "'mariadb-install-db.exe') '--datadir=", "--port=3306 --bind-address=127.0.0.1",
+                     "Start-Process -FilePath ", "CREATE DATABASE IF NOT EXISTS `acore_auth`;", "CREATE DATABASE IF NOT EXISTS `acore_characters`;",
+                     "CREATE USER IF NOT EXISTS ''acore''@''%'' IDENTIFIED BY ''acore'';", "GRANT ALL PRIVILEGES ON `acore_world`.* TO ''acore''@''%'';" })
+            Assert.Contains(part, script);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(script, "CREATE USER"));
+
+        // A recipe without mariadb gets none of it; one whose config names no database still gets MariaDB started.
+        Assert.DoesNotContain("mariadb", new ForgeCompiledServer(config, ServerForgeCatalog.FindById("fivem")).BuildInstallScript([]), StringComparison.OrdinalIgnoreCase);
+        string l2j = new ForgeCompiledServer(config, ServerForgeCatalog.FindById("l2j")).BuildInstallScript([]);
+        Assert.Contains("Start-Process -FilePath ", l2j);
+        Assert.DoesNotContain("CREATE", l2j);
+    }
+
+    [Fact]
     public void InstallScriptHasThePreludeStagesAndTheRecipesBuild()
     {
         using var root = new TempServersRoot();
