@@ -83,6 +83,10 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
             await GameManager.LoadPlugins(shouldAwait: true);
             EltaVo.Daemon.ApiServer.Start();
             EltaVo.Daemon.CloudUplinkClient.Instance.Start();
+
+            // Servers set to Auto Start are started, one after another, once the list is loaded.
+            foreach (var server in GameManager.Servers.ToList().Where(s => new ServerConfig(s.ID).AutoStart))
+                await GameManager.StartServer(server.ID);
         }
         catch (Exception ex)
         {

@@ -179,6 +179,7 @@ namespace EltaVo
                         var dw = new DiscordWebhook(sc.DiscordWebhook, sc.DiscordMessage, "");
                         dw.Send(serverId, sc.ServerGame, "Stopped", sc.ServerName, sc.ServerIP, sc.ServerPort);
                     }
+                    _ = WebhookManager.SendEvent(sc, "Stopped");
                 }
                 catch
                 {

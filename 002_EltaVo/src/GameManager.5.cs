@@ -12,6 +12,13 @@ namespace EltaVo
 {
     public static partial class GameManager
     {
+        /// <summary>The CPU Priority combo's entries in order: Low, Below Normal, Normal, Above Normal, High, Realtime.</summary>
+        private static readonly ProcessPriorityClass[] CpuPriorities =
+        {
+            ProcessPriorityClass.Idle, ProcessPriorityClass.BelowNormal, ProcessPriorityClass.Normal,
+            ProcessPriorityClass.AboveNormal, ProcessPriorityClass.High, ProcessPriorityClass.RealTime
+        };
+
         public static async Task StartServer(string serverId)
         {
             if (serverId.StartsWith("DEMO"))
@@ -104,6 +111,13 @@ namespace EltaVo
                     }
                 }
 
+                // Back up the server's configs before launching (if enabled)
+                if (cfg.BackupOnStart)
+                {
+                    try { await BackupServer(serverId); }
+                    catch (Exception ex) { Logger.Log(serverId, "[BACKUP ON START WARN] Pre-launch backup failed: " + ex.Message); }
+                }
+
                 // Run update check before launching (if enabled)
                 if (cfg.UpdateOnStart || cfg.AutoUpdate)
                 {
@@ -166,6 +180,13 @@ namespace EltaVo
                     }
                     catch { }
 
+                    // The saved CPU Priority is the settings combo's index.
+                    if (int.TryParse(cfg.CPUPriority, out int priority) && priority >= 0 && priority < CpuPriorities.Length)
+                    {
+                        try { process.PriorityClass = CpuPriorities[priority]; }
+                        catch (Exception ex) { Logger.Log(serverId, "[WARN] CPU priority not applied: " + ex.Message); }
+                    }
+
                     AttachProcessExitHandler(serverId, process);
 
                     Logger.Log(serverId, $"Server started successfully (PID: {process.Id})");
@@ -188,6 +209,7 @@ namespace EltaVo
                         }
                         catch { }
                     }
+                    _ = WebhookManager.SendEvent(cfg, "Started");
 
                     // Query info is refreshed in the background and not awaited, so it does not
                     // delay the return.

@@ -335,6 +335,7 @@ namespace EltaVo
                         // Ignore webhook errors
                     }
                 }
+                await WebhookManager.SendEvent(serverConfig, "Crashed");
 
                 // 2. Check AutoRestart is enabled
                 if (!serverConfig.AutoRestart)

@@ -226,23 +226,6 @@ namespace EltaVo
 
             var gameServerData = EltaVo.GameServer.Data.Class.Get(_selectedGame!.Name, serverData, GameManager.PluginsList);
 
-            // Custom Steam App ID entries have no game module; deploy them through a generic SteamCMD agent
-            if (gameServerData == null && _selectedGame.Name.Contains("(Steam App "))
-            {
-                // The App ID is taken back out of the display name built by the search box, so
-                // that name format and this pattern must stay in step.
-                string customAppId = Regex.Match(_selectedGame.Name, @"\(Steam App (\d+)\)").Groups[1].Value;
-                if (!string.IsNullOrEmpty(customAppId))
-                {
-                    // A custom App ID always uses anonymous login, and "server.exe" is the binary
-                    // the later validity check looks for.
-                    gameServerData = new SteamCMDAgent(serverData);
-                    gameServerData.AppId = customAppId;
-                    gameServerData.StartPath = "server.exe";
-                    gameServerData.loginAnonymous = true;
-                }
-            }
-
             if (gameServerData == null)
             {
                 ProgressStatusLabel.Text = "Error!";

@@ -3,6 +3,7 @@ using CloudHub;
 using EltaVo;
 using EltaVo.Daemon;
 using EltaVo.Functions;
+using EltaVo.Tests;
 using Xunit;
 
 public class CloudUplinkTests : IDisposable
@@ -26,6 +27,13 @@ public class CloudUplinkTests : IDisposable
         _uplink.Stop();
         if (_settings == null) File.Delete(AppConfig.FilePath);
         else File.WriteAllText(AppConfig.FilePath, _settings);
+    }
+
+    /// <summary>Stops the uplink and waits for its connection loop to end, so the next Start does not race it.</summary>
+    private async Task StopUplinkAsync()
+    {
+        _uplink.Stop();
+        for (int i = 0; i < 40 && _uplink.StatusMessage != "Cloud Uplink idle"; i++) await Task.Delay(50);
     }
 
     private static async Task<JsonElement> Reply(Hub hub, string type, string commandId)
@@ -71,9 +79,28 @@ public class CloudUplinkTests : IDisposable
         finally
         {
             console.Clear();
-            _uplink.Stop();
-            // The old connection loop ends on its own; wait for it so the next Start does not race it.
-            for (int i = 0; i < 40 && _uplink.StatusMessage != "Cloud Uplink idle"; i++) await Task.Delay(50);
+            await StopUplinkAsync();
+        }
+    }
+
+    [Fact]
+    public async Task Uplink_CommandResponseCarriesTheData()
+    {
+        using var root = new TempServersRoot();
+        var config = new ServerConfig { ServerName = "Read by the hub" };
+        config.CreateServerDirectory();
+        using var hub = new Hub();
+        StartUplink(hub, "agent-key");
+        try
+        {
+            await hub.WaitForFrameAsync("AGENT_HANDSHAKE", TimeSpan.FromSeconds(10));
+            await hub.SendAsync($"{{\"action\":\"GET_CONFIG\",\"serverId\":\"{config.ServerID}\",\"commandId\":\"d1\"}}");
+            var reply = await Reply(hub, "COMMAND_RESPONSE", "d1");
+            Assert.Equal("Read by the hub", reply.GetProperty("data").GetProperty("servername").GetString());
+        }
+        finally
+        {
+            await StopUplinkAsync();
         }
     }
 

@@ -80,11 +80,52 @@ public class CoreTests
     }
 
     [Fact]
+    public async Task ServerInstalledBySteamAppIdHasAModuleThatStartsIt()
+    {
+        using var root = new TempServersRoot();
+        var (config, _) = SlotWithScript("server.exe", "echo up\n");
+        dynamic module = Class.Get("Custom Steam Server (Steam App 2394010)", config, GameManager.PluginsList);
+        Assert.Equal(("2394010", true, true), ((string)module.AppId, (bool)module.loginAnonymous, (bool)module.IsInstallValid()));
+
+        Process process = await module.Start();
+        await WaitFor(() => GameManager.GetServerMetadata(int.Parse(config.ServerID))!.ServerConsole.Get().Contains("up"));
+    }
+
+    [Fact]
+    public void EachCatalogAppIdDownloadsOneServerAndDeadPolyItsOwn()
+    {
+        // Entries sharing an app id (the HLDS games) get the same files, so they start the same executable.
+        Assert.All(SteamServerCatalog.GetAll().GroupBy(e => e.AppId), g => Assert.Single(g.Select(e => e.StartPath).Distinct()));
+        Assert.Equal("2208380", (string)Class.Get("DeadPoly Dedicated Server", null!, GameManager.PluginsList).AppId);
+    }
+
+    [Fact]
+    public async Task InstalledModsArePassedInTheModParameter()
+    {
+        using var root = new TempServersRoot();
+        var (config, _) = SlotWithScript("DayZServer_x64.exe", "echo \"args: $*\"\n");
+        dynamic module = Class.Get("DayZ Server", config, GameManager.PluginsList);
+        config.SetData("DayZ Server", "Mods", module);
+        foreach (string mod in new[] { "@CF", "@Trader" })
+            Directory.CreateDirectory(ServerPath.GetServersServerFiles(config.ServerID, mod));
+        new ModManager(config.ServerID, "223350").GetInstalledMods();
+
+        Process process = await module.Start();
+        var console = GameManager.GetServerMetadata(int.Parse(config.ServerID))!.ServerConsole;
+        await WaitFor(() => console.Get().Contains("args: -config=serverDZ.cfg -port=2302 -mod=@CF;@Trader"));
+    }
+
+    [Fact]
     public async Task CustomServerConsoleTakesBotCommandsAndStopClearsTheServer()
     {
         using var root = new TempServersRoot();
-        var (config, script) = SlotWithScript("server.exe", "echo ready\nwhile read line; do echo \"got $line\"; done\n");
-        new CustomSettings { Executable = script }.Save(config.ServerID);
+        var (config, script) = SlotWithScript("server.sh", "echo ready\nwhile read line; do echo \"got $line\"; done\n");
+        // As on Windows, the server runs as its own executable (here a copy of sh running the script), so StopServer knows its process.
+        string exe = ServerPath.GetServersServerFiles(config.ServerID, "server.exe");
+        File.Copy("/bin/sh", exe);
+        (config.ServerGame, config.ServerParam) = (CUSTOM.FullName, script);
+        config.CreateEltaVoConfig();
+        new CustomSettings { Executable = exe }.Save(config.ServerID);
         var metadata = GameManager.GetServerMetadata(int.Parse(config.ServerID))!;
 
         Process process = await Class.Get(CUSTOM.FullName, config, GameManager.PluginsList).Start();
@@ -102,10 +143,10 @@ public class CoreTests
             await GameManager.StopServer(config.ServerID);
             Assert.Equal(("Stopped", "", ServerStatus.Stopped, 0), (row.Status, row.PID, metadata.ServerStatus, ServerCache.GetPID(config.ServerID)));
             Assert.Null(metadata.Process);
+            Assert.True(process.WaitForExit(1000));
         }
         finally
         {
-            // The program only kills processes under serverfiles by a Windows path check, so the test ends its own.
             process.Kill(true);
             GameManager.Servers.Remove(row);
         }

@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using EltaVo;
 using EltaVo.Functions;
+using EltaVo.Tests;
 using Xunit;
 
 public class WebhookTests
@@ -42,6 +44,46 @@ public class WebhookTests
 
         Assert.False(await WebhookManager.TestWebhook(FreeLoopbackPrefix()));
         Assert.False(await WebhookManager.TestWebhook("not a url"));
+    }
+
+    [Fact]
+    public async Task StoppingAServer_PostsToEnabledWebhooksForThatEvent()
+    {
+        using var root = new TempServersRoot();
+        var config = new ServerConfig();
+        config.CreateServerDirectory();
+        var row = new ServerTable { ID = config.ServerID, Status = "Started" };
+        GameManager.Servers.Add(row);
+        string prefix = FreeLoopbackPrefix();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(prefix);
+        listener.Start();
+        var posts = new System.Collections.Concurrent.ConcurrentBag<string>();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var ctx = await listener.GetContextAsync();
+                posts.Add(ctx.Request.Url!.AbsolutePath + " " + new StreamReader(ctx.Request.InputStream).ReadToEnd());
+                ctx.Response.Close();
+            }
+        });
+        try
+        {
+            foreach (var (name, enabled, events) in new[] { ("all", true, "All"), ("named", true, "Started, Stopped"), ("off", false, "All"), ("crash", true, "Crashed") })
+                WebhookManager.AddWebhook(new WebhookItem { Name = name, Url = prefix + name, IsEnabled = enabled, Events = events });
+
+            await GameManager.StopServer(config.ServerID);
+            for (int i = 0; i < 40 && posts.Count < 2; i++) await Task.Delay(50);
+            await Task.Delay(300);
+            Assert.Equal(new[] { "/all", "/named" }, posts.Select(p => p.Split(' ')[0]).OrderBy(p => p));
+            Assert.All(posts, p => Assert.Contains("Server Stopped", p));
+        }
+        finally
+        {
+            GameManager.Servers.Remove(row);
+            File.Delete(ServerPath.GetConfigs("webhooks.cfg"));
+        }
     }
 
     [Fact]

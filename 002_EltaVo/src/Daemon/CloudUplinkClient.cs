@@ -562,7 +562,7 @@ namespace EltaVo.Daemon
                         string logUser = !string.IsNullOrWhiteSpace(subUsername) ? subUsername : (!string.IsNullOrWhiteSpace(subUserId) ? subUserId : "OWNER");
                         MasterNodeDbService.Instance.LogAudit(logUser, actorIp, act2, serverId, result.Message);
                     }
-                    await SendCommandResponseAsync(commandId, serverId, result.Success, result.Message);
+                    await SendCommandResponseAsync(commandId, serverId, result.Success, result.Message, result.Data);
                 }
             }
             catch (Exception exCmd)
@@ -1123,7 +1123,7 @@ namespace EltaVo.Daemon
             }
         }
 
-        private async Task SendCommandResponseAsync(string commandId, string serverId, bool success, string message)
+        private async Task SendCommandResponseAsync(string commandId, string serverId, bool success, string message, object? data = null)
         {
             var response = new
             {
@@ -1132,6 +1132,7 @@ namespace EltaVo.Daemon
                 serverId,
                 success,
                 message,
+                data,
                 timestamp = DateTime.UtcNow
             };
             await SendMessageAsync(response);

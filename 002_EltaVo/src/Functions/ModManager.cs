@@ -692,6 +692,14 @@ namespace EltaVo.Functions
             }
         }
 
+        /// <summary>The quoted -mod= launch argument listing the mods DayZActivatedMods.cfg holds, separated by ';'; empty when it lists none.</summary>
+        public static string GetModArgument(string serverId)
+        {
+            string configPath = ServerPath.GetServersConfigs(serverId, "DayZActivatedMods.cfg");
+            var mods = File.Exists(configPath) ? File.ReadAllLines(configPath).Select(l => l.Trim()).Where(l => l.Length > 0).ToList() : new List<string>();
+            return mods.Count == 0 ? string.Empty : $"\"-mod={string.Join(";", mods)}\"";
+        }
+
         private static string SanitizeFolderName(string name)
         {
             char[] invalid = Path.GetInvalidFileNameChars();

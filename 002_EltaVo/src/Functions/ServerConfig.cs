@@ -29,7 +29,7 @@ namespace EltaVo.Functions
         public string ServerGSLT { get; set; } = string.Empty;
         public string ServerParam { get; set; } = string.Empty;
 
-        /// <summary>The priority combo index as text, "0" (Realtime) to "5"; "2" is Normal.</summary>
+        /// <summary>The priority combo index as text, "0" (Low) to "5" (Realtime); "2" is Normal.</summary>
         public string CPUPriority { get; set; } = "2";
         /// <summary>One '1' or '0' per logical processor.</summary>
         public string CPUAffinity { get; set; } = new string('1', Environment.ProcessorCount);

@@ -94,6 +94,21 @@ namespace EltaVo.Functions
             }
         }
 
+        /// <summary>Posts a server event (Started, Stopped, Crashed) to every enabled webhook whose Events is All or names it. Never throws.</summary>
+        public static async Task SendEvent(ServerConfig cfg, string status)
+        {
+            try
+            {
+                await Task.WhenAll(GetWebhooks()
+                    .Where(w => w.IsEnabled && w.Events.Split(',').Select(e => e.Trim()).Any(e => e.Equals("All", StringComparison.OrdinalIgnoreCase) || e.Equals(status, StringComparison.OrdinalIgnoreCase)))
+                    .Select(w => new DiscordWebhook(w.Url, "").Send(cfg.ServerID, cfg.ServerGame, status, cfg.ServerName, cfg.ServerIP, cfg.ServerPort)));
+            }
+            catch (Exception ex)
+            {
+                Logger.LogError("Webhook event failed", ex, cfg.ServerID);
+            }
+        }
+
         private static Dictionary<string, string> ToKeys(WebhookItem item) => new Dictionary<string, string>
         {
             [KeyPrefix + item.Id + "_name"] = item.Name ?? "",

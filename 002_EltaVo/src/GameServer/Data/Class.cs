@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using EltaVo.Functions;
+using EltaVo.GameServer.Engine;
 
 namespace EltaVo.GameServer.Data
 {
@@ -13,7 +15,7 @@ namespace EltaVo.GameServer.Data
     {
         /// <summary>
         /// Sources are tried in the order the install list gives them priority: built-in modules, loaded
-        /// plugins, the Steam catalog, then ServerForge recipes. Returns null when none knows the name.
+        /// plugins, bare Steam app ids, the Steam catalog, then ServerForge recipes. Returns null when none knows the name.
         /// serverData may be null when only static members such as AppId are wanted.
         /// </summary>
         public static dynamic Get(string serverGame, ServerConfig serverData, List<PluginMetadata> pluginList)
@@ -33,6 +35,12 @@ namespace EltaVo.GameServer.Data
             var plugin = pluginList?.FirstOrDefault(p => p.IsLoaded && p.Type != null && p.FullName == serverGame);
             if (plugin != null)
                 return Activator.CreateInstance(plugin.Type, new object[] { serverData });
+
+            // A bare Steam app id from the install search, named there "Custom Steam Server (Steam App N)": SteamCMD
+            // installs app N anonymously and the server runs server.exe.
+            string steamAppId = Regex.Match(serverGame, @"\(Steam App (\d+)\)").Groups[1].Value;
+            if (steamAppId.Length > 0)
+                return new SteamCMDAgent(serverData) { AppId = steamAppId, StartPath = "server.exe", loginAnonymous = true };
 
             return (object)SteamServerCatalog.Get(serverGame, serverData) ?? ServerForgeCatalog.Get(serverGame, serverData);
         }

@@ -40,7 +40,7 @@ namespace EltaVo.GameServer.Engine
             this.serverData = serverData;
         }
 
-        /// <summary>The launch arguments; by default the saved start parameters (the module's Additional at install).</summary>
+        /// <summary>The launch arguments; by default the saved start parameters (the module's Additional at install). Start adds the activated mods.</summary>
         protected virtual string GetArguments() => serverData.ServerParam;
 
         /// <summary>Extra SteamCMD arguments placed after "+app_update InstallAppId".</summary>
@@ -60,7 +60,7 @@ namespace EltaVo.GameServer.Engine
                 StartInfo = new ProcessStartInfo
                 {
                     FileName = exePath,
-                    Arguments = GetArguments(),
+                    Arguments = $"{GetArguments()} {ModManager.GetModArgument(serverData.ServerID)}".Trim(),
                     WorkingDirectory = Path.GetDirectoryName(exePath),
                     UseShellExecute = false,
                     CreateNoWindow = true,
