@@ -274,7 +274,7 @@ namespace EltaVo
             }
             catch (Exception ex)
             {
-                AppDialog.Show("Could not open browser: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Information);
+                AppDialog.Show("Could not open browser: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }

@@ -38,19 +38,26 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
             {
                 // Skips ids already present in GameManager.DiscordBots so a second window
                 // construction does not start a duplicate bot.
-                if (EltaVo.DiscordBot.Configs.IsBotEnabled(botId) && !GameManager.DiscordBots.ContainsKey(botId))
+                try
                 {
-                    var bot = new EltaVo.DiscordBot.Bot(botId);
-                    // The bot is registered before Start so it is in the collection that shutdown
-                    // stops even if Start fails.
-                    GameManager.DiscordBots[botId] = bot;
-                    bot.Start();
+                    if (EltaVo.DiscordBot.Configs.IsBotEnabled(botId) && !GameManager.DiscordBots.ContainsKey(botId))
+                    {
+                        var bot = new EltaVo.DiscordBot.Bot(botId);
+                        // The bot is registered before Start so it is in the collection that shutdown
+                        // stops even if Start fails.
+                        GameManager.DiscordBots[botId] = bot;
+                        bot.Start();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // One failing bot is skipped; the later enabled bots still start.
+                    System.Diagnostics.Debug.WriteLine($"[DashboardWindow] Bot {botId} startup exception: {ex}");
                 }
             }
         }
         catch (Exception ex)
         {
-            // One failing bot aborts the loop, leaving later enabled bots unstarted.
             System.Diagnostics.Debug.WriteLine($"[DashboardWindow] Bot startup exception: {ex}");
         }
 

@@ -208,10 +208,13 @@ namespace EltaVo
             if (_isQueryLoopRunning) return;
             _isQueryLoopRunning = true;
             _queryCts = new CancellationTokenSource();
+            // The loop keeps its own token: StopQueryLoop nulls _queryCts and a later start
+            // replaces it, and this loop must still see that it was cancelled.
+            CancellationToken token = _queryCts.Token;
 
             Task.Run(async () =>
             {
-                while (_isQueryLoopRunning && !_queryCts.Token.IsCancellationRequested)
+                while (_isQueryLoopRunning && !token.IsCancellationRequested)
                 {
                     try
                     {
@@ -241,7 +244,7 @@ namespace EltaVo
                     {
                         // The token cuts the 4 second wait short, so StopQueryLoop ends the loop
                         // without waiting out the delay.
-                        await Task.Delay(4000, _queryCts.Token);
+                        await Task.Delay(4000, token);
                     }
                     catch (TaskCanceledException)
                     {
@@ -294,10 +297,10 @@ namespace EltaVo
             string backupDir = ServerPath.GetBackups(serverId);
             Directory.CreateDirectory(backupDir);
 
-            // The timestamp is to the second, for example
-            // Backup-Config-Server-3-20240101120000.zip, so a second backup of the same server
-            // within one second would target the same file name.
-            string zipPath = Path.Combine(backupDir, $"Backup-Config-Server-{serverId}-{DateTime.Now:yyyyMMddHHmmss}.zip");
+            // The timestamp is to the millisecond, for example
+            // Backup-Config-Server-3-20240101120000123.zip, so two backups of the same server
+            // within one second get their own file names.
+            string zipPath = Path.Combine(backupDir, $"Backup-Config-Server-{serverId}-{DateTime.Now:yyyyMMddHHmmssfff}.zip");
 
             await Task.Run(() =>
             {

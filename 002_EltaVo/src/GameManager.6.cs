@@ -86,11 +86,12 @@ namespace EltaVo
                     catch (Exception ex)
                     {
                         Logger.Log(serverId, "[UPDATE ERROR] Game server update method failed: " + ex.Message);
+                        // The finally below marks the server Stopped; it is not restarted.
+                        return false;
                     }
                 }
 
-                // No update process counts as success. This includes the case where both update
-                // methods threw and the error was only logged.
+                // No update process counts as success.
                 updateSuccessful = true;
 
                 if (updateProc != null)

@@ -550,6 +550,7 @@ namespace EltaVo
                             {
                                 // Remove invalid/stale PID cache
                                 ServerCache.DeletePID(id);
+                                p.Dispose();
                             }
                         }
                     }
@@ -635,7 +636,7 @@ namespace EltaVo
                     {
                         imageUrl = GameImageResolver.GetGameImageUrl(plugin.FullName);
                     }
-                    games[plugin.FullName] = imageUrl;
+                    games[plugin.FullName] = imageUrl ?? string.Empty;
                 }
             }
 
@@ -645,7 +646,7 @@ namespace EltaVo
                 if (!games.ContainsKey(entry.FullName))
                 {
                     string imageUrl = GameImageResolver.GetGameImageUrl(entry.FullName, entry.AppId);
-                    games[entry.FullName] = imageUrl;
+                    games[entry.FullName] = imageUrl ?? string.Empty;
                 }
             }
 
@@ -655,8 +656,8 @@ namespace EltaVo
                 if (!games.ContainsKey(recipe.FullName))
                 {
                     var imageUrl = GameImageResolver.GetGameImageUrl(recipe.FullName);
-                    // Recipes store an empty string instead of null so the ToString call below
-                    // does not fail.
+                    // An empty string is stored instead of null, here as for plugins and catalog
+                    // entries, so the ToString call below does not fail.
                     games[recipe.FullName] = imageUrl ?? string.Empty;
                 }
             }

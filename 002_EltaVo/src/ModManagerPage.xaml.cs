@@ -28,6 +28,8 @@ namespace EltaVo
         /// </summary>
         private bool _isInstalling = false;
         private List<WorkshopItemDetails> _allLoadedMods = new List<WorkshopItemDetails>();
+        /// <summary>Counts catalog fetches; only the latest one fills the list.</summary>
+        private int _catalogFetch;
 
         /// <summary>
         /// The catalog page is 1-based. LoadWorkshopCatalogAsync clamps it, so Previous can never
@@ -96,6 +98,7 @@ namespace EltaVo
                 : $"(Searching \"{_activeQuery}\" - Page {_currentPage}...)";
 
             Btn_RefreshCatalog.IsEnabled = false;
+            int fetch = ++_catalogFetch;
             try
             {
                 List<WorkshopItemDetails> mods;
@@ -117,6 +120,8 @@ namespace EltaVo
                 {
                     mods = await SteamWorkshopService.SearchWorkshopAsync(_workshopAppId, _activeQuery, "trend", _currentPage, 15);
                 }
+                // A later Previous, Next or search has taken over; its result fills the list.
+                if (fetch != _catalogFetch) return;
 
                 _allLoadedMods = mods;
                 ListView_WorkshopCatalog.ItemsSource = _allLoadedMods;
@@ -205,9 +210,8 @@ namespace EltaVo
         }
 
         /// <summary>
-        /// A second call is ignored while one is running. Because the callbacks are queued at
-        /// Background priority, late log or progress lines can still arrive after the final status
-        /// is set.
+        /// A second call is ignored while one is running. The callbacks are queued at Background
+        /// priority, so they are let run before the final status is set.
         /// </summary>
         private async Task ExecuteModInstallation(string workshopId)
         {
@@ -227,6 +231,7 @@ namespace EltaVo
             try
             {
                 var (success, message) = await _modManager.InstallMod(workshopId, AppendInstallLog, UpdateInstallProgress);
+                await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Background);
                 // The installed list is reloaded even when the install fails, because a partial
                 // install may have left or changed a folder.
                 LoadActiveMods();
@@ -315,6 +320,7 @@ namespace EltaVo
 
             _isInstalling = true;
             Btn_UpdateAll.IsEnabled = false;
+            Btn_InstallManual.IsEnabled = false;
             Btn_CloseActivity.IsEnabled = false;
             Card_InstallActivity.Visibility = Visibility.Visible;
             Text_InstallLog.Text = string.Empty;
@@ -343,6 +349,8 @@ namespace EltaVo
                     }
                 }
 
+                // Queued log and progress callbacks run before the summary is shown.
+                await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Background);
                 LoadActiveMods();
                 Progress_ModInstall.IsIndeterminate = false;
                 Progress_ModInstall.Value = 100;
@@ -361,6 +369,7 @@ namespace EltaVo
             {
                 _isInstalling = false;
                 Btn_UpdateAll.IsEnabled = true;
+                Btn_InstallManual.IsEnabled = true;
                 Btn_CloseActivity.IsEnabled = true;
             }
         }

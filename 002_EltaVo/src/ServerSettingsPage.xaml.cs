@@ -170,8 +170,9 @@ namespace EltaVo
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                AppDialog.Show("Error loading the game config file: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -414,19 +415,14 @@ namespace EltaVo
                     return;
                 }
 
-                // Update the server with validation and wait for it to finish
+                // Update the server with validation and wait for it to finish; a failure reaches
+                // the error dialog below.
                 await Task.Run(async () =>
                 {
-                    try
+                    var updateProcess = await gameServer.Update(true, null);
+                    if (updateProcess != null)
                     {
-                        var updateProcess = await gameServer.Update(true, null);
-                        if (updateProcess != null)
-                        {
-                            await updateProcess.WaitForExitAsync();
-                        }
-                    }
-                    catch (Exception)
-                    {
+                        await updateProcess.WaitForExitAsync();
                     }
                 });
 
@@ -466,10 +462,9 @@ namespace EltaVo
             }
 
             string backupsDir = ServerPath.GetBackups(_serverId);
-            // The timestamp has one-second resolution. A second backup within the same second
-            // targets the same name, and CreateFromDirectory then throws because the file exists,
-            // which the catch reports.
-            string zipPath = Path.Combine(backupsDir, $"Backup-Files-Server-{_serverId}-{DateTime.Now:yyyyMMddHHmmss}.zip");
+            // The timestamp is to the millisecond, so two backups within one second get their
+            // own file names.
+            string zipPath = Path.Combine(backupsDir, $"Backup-Files-Server-{_serverId}-{DateTime.Now:yyyyMMddHHmmssfff}.zip");
 
             try
             {
@@ -497,7 +492,7 @@ namespace EltaVo
             }
 
             string backupsDir = ServerPath.GetBackups(_serverId);
-            string zipPath = Path.Combine(backupsDir, $"Backup-Config-Server-{_serverId}-{DateTime.Now:yyyyMMddHHmmss}.zip");
+            string zipPath = Path.Combine(backupsDir, $"Backup-Config-Server-{_serverId}-{DateTime.Now:yyyyMMddHHmmssfff}.zip");
 
             try
             {

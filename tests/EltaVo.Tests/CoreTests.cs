@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Diagnostics;
 using System.Globalization;
+using EltaVo.Daemon;
 using EltaVo.DiscordBot;
 using EltaVo.Functions;
 using EltaVo.GameServer;
@@ -19,6 +20,8 @@ public class TestPluginModule : IPlugin
     public ServerConfig? serverData;
     public TestPluginModule(ServerConfig? serverData) { this.serverData = serverData; }
     public Plugin Plugin => new Plugin { FullName = Name, GameImage = "https://127.0.0.1/game.png" };
+    /// <summary>An installer whose download fails.</summary>
+    public Task<Process> Install() => Task.FromResult(Process.Start("/bin/sh", "-c \"exit 3\""));
 }
 
 public class CoreTests
@@ -225,6 +228,28 @@ public class CoreTests
         finally
         {
             Directory.Delete(pluginDir, true);
+        }
+    }
+
+    [Fact]
+    public async Task DeploymentWhoseInstallerFailsEndsFailed()
+    {
+        using var root = new TempServersRoot();
+        string pluginDir = ServerPath.GetPlugins();
+        Directory.CreateDirectory(pluginDir);
+        File.Copy(typeof(TestPluginModule).Assembly.Location, Path.Combine(pluginDir, "TestPlugin.dll"), true);
+        // LoadPlugins fills the plugin list, then its server list reload names WPF and fails here.
+        await Assert.ThrowsAnyAsync<Exception>(() => GameManager.LoadPlugins());
+        try
+        {
+            var job = DeploymentManager.StartDeployment(TestPluginModule.Name, "Deployed");
+            await WaitFor(() => job.EndTime != null);
+            Assert.Equal(("failed", "Installer exited with code 3."), (job.Status, job.ErrorMessage));
+        }
+        finally
+        {
+            Directory.Delete(pluginDir, true);
+            await Assert.ThrowsAnyAsync<Exception>(() => GameManager.LoadPlugins());
         }
     }
 

@@ -103,6 +103,8 @@ namespace EltaVo.Daemon
             while (_isRunning && !token.IsCancellationRequested)
             {
                 var sessionState = new UplinkSessionState();
+                // This connection's own socket: after a Restart, _ws may already hold the next one.
+                ClientWebSocket? ws = null;
 
                 try
                 {
@@ -116,27 +118,27 @@ namespace EltaVo.Daemon
                     }
 
                     Uri serverUri = new Uri(url);
-                    _ws = new ClientWebSocket();
+                    _ws = ws = new ClientWebSocket();
                     // Keeps the HTTP status code of a rejected handshake readable.
-                    _ws.Options.CollectHttpResponseDetails = true;
+                    ws.Options.CollectHttpResponseDetails = true;
 
                     string key = AppConfig.CloudAgentKey.Trim();
                     string nodeId = AppConfig.CloudNodeId.Trim();
-                    _ws.Options.SetRequestHeader("Authorization", $"Bearer {key}");
+                    ws.Options.SetRequestHeader("Authorization", $"Bearer {key}");
                     if (nodeId.Length > 0)
-                        _ws.Options.SetRequestHeader("X-TELROVEL-Node-Id", nodeId);
+                        ws.Options.SetRequestHeader("X-TELROVEL-Node-Id", nodeId);
                     else
-                        _ws.Options.SetRequestHeader("X-TELROVEL-Node-Name", AppConfig.CloudNodeName);
+                        ws.Options.SetRequestHeader("X-TELROVEL-Node-Name", AppConfig.CloudNodeName);
 
                     SetStatus(CloudUplinkStatus.Connecting, $"Connecting to {serverUri.Host}...");
 
                     using (CancellationTokenSource connectCts = CancellationTokenSource.CreateLinkedTokenSource(token))
                     {
                         connectCts.CancelAfter(TimeSpan.FromSeconds(10));
-                        await _ws.ConnectAsync(serverUri, connectCts.Token);
+                        await ws.ConnectAsync(serverUri, connectCts.Token);
                     }
 
-                    if (_ws.State == WebSocketState.Open)
+                    if (ws.State == WebSocketState.Open)
                     {
                         backoffSeconds = 3;
                         SetStatus(CloudUplinkStatus.Connected, $"Linked to TELROVEL-Cloud ({serverUri.Host})");
@@ -145,9 +147,9 @@ namespace EltaVo.Daemon
 
                         using (CancellationTokenSource telemetryCts = CancellationTokenSource.CreateLinkedTokenSource(token))
                         {
-                            Task telemetryTask = TelemetryLoop(_ws, telemetryCts.Token);
+                            Task telemetryTask = TelemetryLoop(ws, telemetryCts.Token);
 
-                            int? closeCode = await ReceiveLoop(_ws, sessionState, token);
+                            int? closeCode = await ReceiveLoop(ws, sessionState, token);
                             telemetryCts.Cancel();
                             try { await telemetryTask; } catch { }
 
@@ -179,7 +181,7 @@ namespace EltaVo.Daemon
                 }
                 catch (WebSocketException wsEx)
                 {
-                    int httpCode = _ws != null ? (int)_ws.HttpStatusCode : 0;
+                    int httpCode = ws != null ? (int)ws.HttpStatusCode : 0;
                     int? closeCode = sessionState.PeerCloseCode;
 
                     if (sessionState.TokenRotated)
@@ -243,8 +245,8 @@ namespace EltaVo.Daemon
                 }
                 finally
                 {
-                    try { _ws?.Dispose(); } catch { }
-                    _ws = null;
+                    try { ws?.Dispose(); } catch { }
+                    Interlocked.CompareExchange(ref _ws, null, ws);
                 }
 
                 if (stoppedOnAuthFailure)
@@ -514,14 +516,15 @@ namespace EltaVo.Daemon
 
         public async Task HandleIncomingCommand(string json)
         {
+            string commandId = "", serverId = "";
             try
             {
                 using var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;
                 string action = root.TryGetProperty("action", out var act) ? (act.GetString() ?? "") : (root.TryGetProperty("type", out var typ) ? (typ.GetString() ?? "") : "");
                 string requestId = root.TryGetProperty("requestId", out var rid) ? (rid.GetString() ?? "") : "";
-                string commandId = root.TryGetProperty("commandId", out var cid) ? (cid.GetString() ?? "") : (string.IsNullOrEmpty(requestId) ? Guid.NewGuid().ToString("N") : requestId);
-                string serverId = root.TryGetProperty("serverId", out var sid) ? (sid.GetString() ?? "") : "";
+                commandId = root.TryGetProperty("commandId", out var cid) ? (cid.GetString() ?? "") : (string.IsNullOrEmpty(requestId) ? Guid.NewGuid().ToString("N") : requestId);
+                serverId = root.TryGetProperty("serverId", out var sid) ? (sid.GetString() ?? "") : "";
 
                 if (string.IsNullOrEmpty(requestId)) requestId = commandId;
 
@@ -568,6 +571,8 @@ namespace EltaVo.Daemon
             catch (Exception exCmd)
             {
                 Logger.LogError($"Error handling cloud command", exCmd);
+                // The requester learns that the command failed.
+                await SendCommandResponseAsync(commandId, serverId, false, exCmd.Message);
             }
         }
 

@@ -186,9 +186,19 @@ namespace EltaVo.Daemon
                             }
                         });
                         
-                        // ExitCode is logged but never checked, so a non-zero exit still reaches
-                        // "completed".
-                        job.AddLog($"Installation process completed with exit code: {installerProcess.ExitCode}");
+                        // A non-zero exit means the download or install failed: the job ends as
+                        // failed, like an unknown game, with the provisioned directory left in place.
+                        int exitCode = installerProcess.ExitCode;
+                        installerProcess.Dispose();
+                        job.AddLog($"Installation process completed with exit code: {exitCode}");
+                        if (exitCode != 0)
+                        {
+                            job.Status = "failed";
+                            job.ErrorMessage = $"Installer exited with code {exitCode}.";
+                            job.AddLog($"[ERROR] {job.ErrorMessage}");
+                            job.EndTime = DateTime.UtcNow;
+                            return;
+                        }
                     }
                     else
                     {

@@ -51,6 +51,12 @@ namespace EltaVo.Daemon
             using (doc)
             {
                 JsonElement root = doc.RootElement;
+                // A batch (array) or a plain value is not a request object.
+                if (root.ValueKind != JsonValueKind.Object)
+                {
+                    SendJsonRpcError(response, null, -32600, "Invalid Request");
+                    return;
+                }
                 object? id = null;
                 if (root.TryGetProperty("id", out var idEl))
                 {

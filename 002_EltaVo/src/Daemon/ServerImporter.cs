@@ -65,7 +65,7 @@ public static class ServerImporter
 
         string resolvedExe = ResolveExecutablePath(req.Executable, req.WorkingDirectory);
         // With no working directory given, the launcher's own folder is used.
-        string workDir = string.IsNullOrWhiteSpace(req.WorkingDirectory) ? Path.GetDirectoryName(resolvedExe) : Path.GetFullPath(req.WorkingDirectory.Trim().Trim('"'));
+        string workDir = string.IsNullOrWhiteSpace(req.WorkingDirectory) ? Path.GetDirectoryName(resolvedExe) : Path.TrimEndingDirectorySeparator(Path.GetFullPath(req.WorkingDirectory.Trim().Trim('"')));
 
         ServerConfig config = new ServerConfig();
         // An empty ServerID means no free slot was assigned.
@@ -216,7 +216,11 @@ public static class ServerImporter
             {
                 // A nested serverfiles folder is linked in preference to the whole directory.
                 string targetFiles = Directory.Exists(Path.Combine(workDir, "serverfiles")) ? Path.Combine(workDir, "serverfiles") : workDir;
-                CreateJunction(serverFilesDir, targetFiles);
+                // As in the other import, a failed junction falls back to a full copy.
+                if (!CreateJunction(serverFilesDir, targetFiles))
+                {
+                    await Task.Run(() => CopyDirectory(targetFiles, serverFilesDir));
+                }
             }
 
             config.CreateEltaVoConfig();

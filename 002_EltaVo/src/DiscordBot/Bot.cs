@@ -17,6 +17,7 @@ namespace EltaVo.DiscordBot
         private SocketTextChannel? _dashboardTextChannel;
         private IUserMessage? _dashboardMessage;
         private CancellationTokenSource? _cancellationTokenSource;
+        private Task? _dashboardTask;
         private readonly string _botId;
         private int _fallback4014Triggered = 0;
 
@@ -162,7 +163,7 @@ namespace EltaVo.DiscordBot
             _ = Task.Run(() => StartDiscordPresenceUpdate(token), token);
 
             // Start dynamic embed dashboard loop
-            _ = Task.Run(() => StartDashBoardRefresh(token), token);
+            _dashboardTask = Task.Run(() => StartDashBoardRefresh(token), token);
         }
 
         private async Task StartDiscordPresenceUpdate(CancellationToken token)
@@ -229,14 +230,16 @@ namespace EltaVo.DiscordBot
                         var messages = await _dashboardTextChannel.GetMessagesAsync(10).FlattenAsync();
                         var oldBotMsgs = messages.Where(m => m.Author.Id == _client.CurrentUser.Id).ToList();
                         
-                        if (oldBotMsgs.Count > 1)
-                        {
-                            await _dashboardTextChannel.DeleteMessagesAsync(oldBotMsgs.Skip(1));
-                        }
-
+                        // The newest is kept before the delete, which fails for messages older than
+                        // two weeks.
                         if (oldBotMsgs.Any())
                         {
                             _dashboardMessage = oldBotMsgs.First() as IUserMessage;
+                        }
+
+                        if (oldBotMsgs.Count > 1)
+                        {
+                            await _dashboardTextChannel.DeleteMessagesAsync(oldBotMsgs.Skip(1));
                         }
                     }
                     catch { }
@@ -363,7 +366,9 @@ namespace EltaVo.DiscordBot
                     }
                     else
                     {
-                        await _dashboardMessage.ModifyAsync(m => m.Embed = embed.Build());
+                        // A dashboard message deleted in Discord is posted again on the next refresh.
+                        try { await _dashboardMessage.ModifyAsync(m => m.Embed = embed.Build()); }
+                        catch (Discord.Net.HttpException ex) when (ex.HttpCode == System.Net.HttpStatusCode.NotFound) { _dashboardMessage = null; }
                     }
                 }
                 catch (Exception) { }
@@ -461,10 +466,12 @@ namespace EltaVo.DiscordBot
                 return;
             }
 
-            // Stop background task loops
+            // Stop background task loops; a dashboard refresh already under way finishes its edit
+            // before the offline embed replaces it.
             try
             {
                 _cancellationTokenSource?.Cancel();
+                if (_dashboardTask != null) await _dashboardTask;
             }
             catch (Exception) { }
 

@@ -37,7 +37,11 @@ namespace EltaVo.Functions
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                // A download cut off while copying leaves a truncated file, which is removed.
+                File.Delete(filePath);
+            }
             // All errors are swallowed. Success is judged only by whether the file now exists.
             return File.Exists(filePath);
         }
@@ -79,6 +83,8 @@ namespace EltaVo.Functions
             }
             catch
             {
+                // As above, a truncated download is not left behind as the server's config.
+                File.Delete(configPath);
                 return false;
             }
             return File.Exists(configPath);

@@ -65,7 +65,7 @@ namespace EltaVo.Functions
             }
         }
 
-        private static string Unquote(string value) =>
+        public static string Unquote(string value) =>
             value.Length >= 2 && value[0] == '"' && value[^1] == '"' ? value[1..^1] : value;
     }
 }

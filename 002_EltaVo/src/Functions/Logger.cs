@@ -29,12 +29,15 @@ namespace EltaVo.Functions
                 else if (string.IsNullOrWhiteSpace(serverId)) displayId = "SYSTEM";
                 else displayId = serverId;
 
-                // Listeners get the line before the file write, so a listener that throws skips
-                // the write, and the catch below swallows the exception.
+                // Listeners get the line before the file write. Each is called on its own, so one
+                // that throws skips neither the other listeners nor the write.
                 string fullMessage = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}][{displayId}] {message}{Environment.NewLine}";
 
                 // Notify UI (always fires, regardless of whether ID is valid)
-                LogWritten?.Invoke(fullMessage);
+                foreach (Action<string> listener in LogWritten?.GetInvocationList() ?? Array.Empty<Delegate>())
+                {
+                    try { listener(fullMessage); } catch { }
+                }
 
                 // Write to log file
                 string logDir = ServerPath.GetLogs();

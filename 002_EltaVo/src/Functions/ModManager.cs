@@ -44,7 +44,7 @@ namespace EltaVo.Functions
             }
 
             // Start SteamCMD to download the workshop item
-            var p = await steamCmd.WorkshopDownload(_serverId, _appId, workshopId, !isCredentialsAvailable);
+            using var p = await steamCmd.WorkshopDownload(_serverId, _appId, workshopId, !isCredentialsAvailable);
             if (p == null)
             {
                 return (false, "Failed to launch SteamCMD process: " + steamCmd.Error);
@@ -243,9 +243,9 @@ namespace EltaVo.Functions
                 workshopPath = Path.Combine(ServerPath.GetServersServerFiles(_serverId), "steamapps", "workshop", "content", _appId, workshopId);
             }
 
-            // A missing content folder is the only test for failure. A non-zero exit code with the
-            // folder present still goes on to install whatever is cached there.
-            if (!Directory.Exists(workshopPath))
+            // A reported download failure or a non-zero exit fails the install even when an older
+            // or partial content folder is present, so the working mod folder is left as it is.
+            if (downloadFailed || p.ExitCode != 0 || !Directory.Exists(workshopPath))
             {
                 string finalError = !string.IsNullOrWhiteSpace(lastErrorLine) ? lastErrorLine : $"SteamCMD exited with code {p.ExitCode} and mod folder was not created.";
                 // Rate limit wins over a missing key, and both win over the last captured error

@@ -196,7 +196,7 @@ namespace EltaVo.GameServer
                 int eq = line.IndexOf('=');
                 // Lines without '=', or starting with it, are skipped. Only the first '=' splits,
                 // so stopcommand="say a=b" gives "say a=b".
-                if (eq > 0) dict[line[..eq].Trim()] = line[(eq+1)..].Trim().Trim('"');
+                if (eq > 0) dict[line[..eq].Trim()] = EltaVo.Functions.KeyValueFile.Unquote(line[(eq+1)..].Trim());
             }
             return new CustomSettings
             {
@@ -213,7 +213,7 @@ namespace EltaVo.GameServer
             string cfgPath = EltaVo.Functions.ServerPath.GetServersConfigs(serverId, "custom.cfg", "");
             // This creates the server's config folder if it does not exist yet.
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(cfgPath));
-            // Each value is written in quotes, which Load trims off again.
+            // Each value is written in quotes, and Load removes that one pair again.
             System.IO.File.WriteAllLines(cfgPath, new[] {
                 $"executable=\"{Executable}\"",
                 $"workingdir=\"{WorkingDirectory}\"",

@@ -542,10 +542,12 @@ namespace EltaVo.Views
             finally
             {
                 // This runs on every path, including the early return when no process started, so
-                // Re-Run always becomes usable again.
+                // Re-Run always becomes usable again. The finished process is released; Stop and
+                // Close look at it only while _isCompiling is set.
                 _telemetryTimer.Stop();
                 _isCompiling = false;
                 Btn_Recompile.IsEnabled = true;
+                _activeProcess?.Dispose();
             }
         }
 
@@ -748,18 +750,18 @@ namespace EltaVo.Views
                 try
                 {
                     // Kill(true) ends the whole process tree, including tools the script started.
-                    // Read loops that are still pending finish when the pipes close.
+                    // Read loops that are still pending finish when the pipes close, and the
+                    // compile method's finally then clears _isCompiling and re-enables Re-Run, so a
+                    // new run cannot start while the stopped one is still unwinding.
                     _activeProcess.Kill(true);
                 }
                 catch { }
                 _stopwatch.Stop();
                 _telemetryTimer.Stop();
-                _isCompiling = false;
 
                 AppendTerminalLine("[FORGE ABORTED] Compilation stopped by user.");
                 Text_LiveStatus.Text = "Compilation stopped by user.";
                 Btn_CancelOrClose.Content = "Close Window";
-                Btn_Recompile.IsEnabled = true;
             }
             else
             {
