@@ -21,13 +21,13 @@ namespace BRAVANIA.Setup
             SetupLog.Info("Started v" + AppInfo.Version + " args=[" + string.Join(" ", e.Args) + "]");
 
             var existing = SystemIntegration.FindExisting();
-            bool install = args.Uninstall || !Installer.HasPayload;
+            bool uninstall = args.Uninstall || !Installer.HasPayload;
             string target = args.InstallDir ?? existing?.Dir;
 
             // The hand-off applies only when uninstalling (or with no payload), when not already
             // running as the temporary copy, and when the target folder holds this running
             // executable, because files in use there can't be removed.
-            if (install && !args.FromTemp && target != null && Uninstaller.IsRunningFrom(target))
+            if (uninstall && !args.FromTemp && target != null && Uninstaller.IsRunningFrom(target))
             {
                 Shutdown(HandOffToTempCopy(target, args));
                 return;
