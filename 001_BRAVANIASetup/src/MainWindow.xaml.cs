@@ -612,7 +612,7 @@ namespace BRAVANIA.Setup
             _launched = true;
             try
             {
-                var psi = new ProcessStartInfo(Path.Combine(_installedDir, "telrovel-gsm.exe"))
+                var psi = new ProcessStartInfo(Path.Combine(_installedDir, AppInfo.ExeName))
                 {
                     WorkingDirectory = _installedDir,
                     UseShellExecute = true,
