@@ -14,7 +14,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Interop;
-using System.Windows.Forms;
 using BRAVANIA.Setup.Engine;
 using Path = System.IO.Path;
 
@@ -256,11 +255,11 @@ namespace BRAVANIA.Setup
                     _dots[i].Opacity = 1;
                     _dots[i].Effect = new DropShadowEffect
                     {
-                        Color = System.Windows.Media.Color.FromRgb(232, 160, 32),
+                        Color = Color.FromRgb(232, 160, 32),
                         BlurRadius = 12, ShadowDepth = 0, Opacity = 0.9,
                     };
                     _labels[i].Foreground = parchment;
-                    _labels[i].FontWeight = System.Windows.FontWeights.SemiBold;
+                    _labels[i].FontWeight = FontWeights.SemiBold;
                 }
                 else if (step < active)
                 {
@@ -268,7 +267,7 @@ namespace BRAVANIA.Setup
                     _dots[i].Opacity = 0.5;
                     _dots[i].Effect = null;
                     _labels[i].Foreground = muted;
-                    _labels[i].FontWeight = System.Windows.FontWeights.Normal;
+                    _labels[i].FontWeight = FontWeights.Normal;
                 }
                 else
                 {
@@ -276,7 +275,7 @@ namespace BRAVANIA.Setup
                     _dots[i].Opacity = 1;
                     _dots[i].Effect = null;
                     _labels[i].Foreground = dim;
-                    _labels[i].FontWeight = System.Windows.FontWeights.Normal;
+                    _labels[i].FontWeight = FontWeights.Normal;
                 }
             }
         }
@@ -538,7 +537,7 @@ namespace BRAVANIA.Setup
         private void SetNotes(IEnumerable<string> notes)
         {
             // An empty sequence joins to an empty string, which hides the notes block.
-            var joined = string.Join(Environment.NewLine, notes.ToArray());
+            var joined = string.Join(Environment.NewLine, notes);
             DoneNotes.Text = joined;
             DoneNotes.Visibility = joined.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
         }
@@ -622,7 +621,7 @@ namespace BRAVANIA.Setup
             catch (Win32Exception ex)
             {
                 SetupLog.Error("Couldn't launch 56K-GSM", ex);
-                System.Windows.MessageBox.Show(this, $"56K-GSM is installed but couldn't be started: {ex.Message}",
+                MessageBox.Show(this, $"56K-GSM is installed but couldn't be started: {ex.Message}",
                     "56K-GSM Setup", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
