@@ -33,22 +33,22 @@ namespace EltaVo
 
             try
             {
-                var serverData = new EltaVo.Functions.ServerConfig(server.ID);
-                dynamic g_listGameServer = EltaVo.GameServer.Data.Class.Get(server.Game, serverData, PluginsList);
-                if (g_listGameServer == null) return results;
+                var serverConfig = new EltaVo.Functions.ServerConfig(server.ID);
+                dynamic gameServer = EltaVo.GameServer.Data.Class.Get(server.Game, serverConfig, PluginsList);
+                if (gameServer == null) return results;
 
                 dynamic query = null;
                 // Reading QueryMethod through dynamic can throw if the game class lacks it; that
                 // is treated as no query support.
-                try { query = g_listGameServer.QueryMethod; } catch { }
+                try { query = gameServer.QueryMethod; } catch { }
                 if (query == null) return results;
 
                 query.SetAddressPort(ip, queryPort, 3);
 
-                var query_players_results = await query.GetPlayer();
-                if (query_players_results != null)
+                var players = await query.GetPlayer();
+                if (players != null)
                 {
-                    foreach (dynamic player in query_players_results)
+                    foreach (dynamic player in players)
                     {
                         dynamic info = player.Value;
                         var dict = new Dictionary<string, object>();

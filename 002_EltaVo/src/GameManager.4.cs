@@ -30,15 +30,15 @@ namespace EltaVo
             try
             {
                 ServerConfig serverConfig = new ServerConfig(server.ID);
-                dynamic p = GameServer.Data.Class.Get(server.Game, serverConfig, PluginsList);
+                dynamic gameServer = GameServer.Data.Class.Get(server.Game, serverConfig, PluginsList);
                 
-                if (p == null)
+                if (gameServer == null)
                     return;
 
                 dynamic queryMethod = null;
                 // Reading QueryMethod on a plugin that lacks it throws at run time, so the failure
                 // is swallowed and treated as "no query method".
-                try { queryMethod = p.QueryMethod; } catch { }
+                try { queryMethod = gameServer.QueryMethod; } catch { }
                 if (queryMethod == null) return;
                 queryMethod.SetAddressPort(ip, queryPort, 3);
 

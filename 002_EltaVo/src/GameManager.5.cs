@@ -38,9 +38,9 @@ namespace EltaVo
             // Stored state is reconciled before the status is read, so the already-running check
             // sees current state.
             ReconcileServerState(serverId);
-            var serverData = GetServerMetadata(index);
+            var metadata = GetServerMetadata(index);
 
-            if (serverData.ServerStatus == ServerStatus.Started || serverData.ServerStatus == ServerStatus.Starting)
+            if (metadata.ServerStatus == ServerStatus.Started || metadata.ServerStatus == ServerStatus.Starting)
             {
                 return;
             }
@@ -48,7 +48,7 @@ namespace EltaVo
             // Status is marked Starting before any slow work, so a later call that reads it stops
             // at the Started/Starting check above.
             serverTable.Status = "Starting";
-            serverData.ServerStatus = ServerStatus.Starting;
+            metadata.ServerStatus = ServerStatus.Starting;
 
             Logger.Log(serverId, "Initiating server startup...");
 
@@ -59,7 +59,7 @@ namespace EltaVo
                 if (gameServer == null)
                 {
                     serverTable.Status = "Stopped";
-                    serverData.ServerStatus = ServerStatus.Stopped;
+                    metadata.ServerStatus = ServerStatus.Stopped;
                     Logger.Log(serverId, $"[ERROR] Game module '{cfg.ServerGame}' not found");
                     return;
                 }
@@ -164,8 +164,8 @@ namespace EltaVo
                 // result.
                 if (process != null && !process.HasExited)
                 {
-                    serverData.Process = process;
-                    serverData.ServerStatus = ServerStatus.Started;
+                    metadata.Process = process;
+                    metadata.ServerStatus = ServerStatus.Started;
                     serverTable.Status = "Started";
                     serverTable.PID = process.Id.ToString();
 
@@ -217,9 +217,9 @@ namespace EltaVo
                 }
                 else
                 {
-                    serverData.Process = null;
+                    metadata.Process = null;
                     serverTable.Status = "Stopped";
-                    serverData.ServerStatus = ServerStatus.Stopped;
+                    metadata.ServerStatus = ServerStatus.Stopped;
                     ServerCache.DeletePID(serverId);
                     Logger.Log(serverId, $"[ERROR] Fail to start server: {gameServer.Error}");
                 }
@@ -228,9 +228,9 @@ namespace EltaVo
             {
                 // Any unexpected exception resets the server to Stopped and clears the saved PID,
                 // matching the normal failure path.
-                serverData.Process = null;
+                metadata.Process = null;
                 serverTable.Status = "Stopped";
-                serverData.ServerStatus = ServerStatus.Stopped;
+                metadata.ServerStatus = ServerStatus.Stopped;
                 ServerCache.DeletePID(serverId);
                 Logger.LogError("Critical error starting server", ex, serverId);
             }

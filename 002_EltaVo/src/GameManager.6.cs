@@ -61,9 +61,9 @@ namespace EltaVo
                 var serverConfig = new ServerConfig(serverId);
 
                 // Get game server instance
-                dynamic data = GameServer.Data.Class.Get(serverConfig.ServerGame, serverConfig, PluginsList);
+                dynamic gameServer = GameServer.Data.Class.Get(serverConfig.ServerGame, serverConfig, PluginsList);
                 
-                if (data == null)
+                if (gameServer == null)
                 {
                     Logger.Log(serverId, "[UPDATE ERROR] Game module '" + serverConfig.ServerGame + "' not found");
                     return false;
@@ -74,14 +74,14 @@ namespace EltaVo
                 Process updateProc = null;
                 try
                 {
-                    updateProc = await data.Update(validate);
+                    updateProc = await gameServer.Update(validate);
                 }
                 catch
                 {
                     // Fallback to mod-specific server executable update method
                     try
                     {
-                        updateProc = await data.Update();
+                        updateProc = await gameServer.Update();
                     }
                     catch (Exception ex)
                     {
@@ -112,7 +112,7 @@ namespace EltaVo
                         Logger.Log(serverId, $"[UPDATE RECOVERY] SteamCMD encountered exit code {updateProc.ExitCode}. Performing automated staging recovery and retrying update...");
                         try
                         {
-                            string appId = data.AppId?.ToString();
+                            string appId = gameServer.AppId?.ToString();
                             // Cleanup polluted staging cache, outdated manifests, and corrupted soft-links
                             SteamCMD.CleanServerDownloadCache(serverId, appId, deepCleanAppInfo: true, deepCleanAppEcosystem: true);
                             // Gives the cache deletions time to reach disk before the update tool
@@ -123,13 +123,13 @@ namespace EltaVo
                             Process retryProc = null;
                             try
                             {
-                                retryProc = await data.Update(validate);
+                                retryProc = await gameServer.Update(validate);
                             }
                             catch
                             {
                                 // An exception from this fallback, like one from the cleanup, goes
                                 // to the recovery catch and keeps updateSuccessful false.
-                                retryProc = await data.Update();
+                                retryProc = await gameServer.Update();
                             }
 
                             if (retryProc != null)

@@ -459,8 +459,8 @@ namespace EltaVo
             {
                 // Copies the collection first so reconciling does not iterate Servers while it may
                 // be modified.
-                var configs = Servers.ToList();
-                foreach (var s in configs)
+                var servers = Servers.ToList();
+                foreach (var s in servers)
                 {
                     if (s != null && !string.IsNullOrEmpty(s.ID))
                     {
@@ -503,17 +503,17 @@ namespace EltaVo
                     metadata.Process = null;
                     metadata.ServerStatus = ServerStatus.Stopped;
 
-                    var _gameServer = Class.Get(serverConfig.ServerGame, serverConfig, PluginsList);
+                    var gameServer = Class.Get(serverConfig.ServerGame, serverConfig, PluginsList);
 
                     //Set game appid
                     string serverAppId = string.Empty;
                     try
                     {
-                        if (_gameServer != null)
+                        if (gameServer != null)
                         {
                             // AppId is read dynamically from the plugin and may throw if the
                             // plugin did not load; the app id then stays empty.
-                            serverAppId = _gameServer?.AppId;
+                            serverAppId = gameServer?.AppId;
                         }
                     }
                     catch (Exception)
@@ -521,14 +521,14 @@ namespace EltaVo
                         // Plugin is not loaded
                     }
 
-                    string imageName = GameImageResolver.GetGameImageUrl(serverConfig.ServerGame, serverAppId);
-                    if (string.IsNullOrEmpty(imageName))
+                    string imageUrl = GameImageResolver.GetGameImageUrl(serverConfig.ServerGame, serverAppId);
+                    if (string.IsNullOrEmpty(imageUrl))
                     {
-                        imageName = "pack://application:,,,/Images/EltaVo.png";
+                        imageUrl = "pack://application:,,,/Images/EltaVo.png";
                     }
 
                     // Get PID
-                    string PID = string.Empty;
+                    string pid = string.Empty;
                     try
                     {
                         int savedPid = ServerCache.GetPID(id);
@@ -537,9 +537,9 @@ namespace EltaVo
                             // GetProcessById throws when no such process exists, which the catch
                             // treats as a stale PID.
                             Process p = Process.GetProcessById(savedPid);
-                            if (IsValidServerProcess(p, id, _gameServer))
+                            if (IsValidServerProcess(p, id, gameServer))
                             {
-                                PID = p.Id.ToString();
+                                pid = p.Id.ToString();
                                 metadata.Process = p;
                                 metadata.ServerStatus = ServerStatus.Started;
                                 // Adopted processes get the watchdog too, so crashes are detected
@@ -560,12 +560,12 @@ namespace EltaVo
                         ServerCache.DeletePID(id);
                     }
 
-                    ServerTable ss = new ServerTable()
+                    ServerTable serverTable = new ServerTable()
                     {
                         ID = id,
-                        PID = PID,
+                        PID = pid,
                         Game = serverConfig.ServerGame,
-                        Icon = imageName,
+                        Icon = imageUrl,
                         Status = metadata.ServerStatus.ToString(),
                         Name = serverConfig.ServerName,
                         IP = serverConfig.ServerIP,
@@ -576,7 +576,7 @@ namespace EltaVo
                         AppId = serverAppId
                     };
 
-                    Servers.Add(ss);
+                    Servers.Add(serverTable);
                 }
             }
             // Started after the list is filled so the query loop sees the loaded servers.
@@ -617,11 +617,11 @@ namespace EltaVo
                 ("Project Zomboid Dedicated Server", "108600"),
                 ("Ark: Survival Ascended Dedicated Server", "2399830")
             };
-            foreach (var cg in customGames)
+            foreach (var customGame in customGames)
             {
                 // These entries overwrite any resource entry of the same name with the Steam
                 // header image for the app id.
-                games[cg.Name] = $"https://cdn.akamai.steamstatic.com/steam/apps/{cg.AppId}/header.jpg";
+                games[customGame.Name] = $"https://cdn.akamai.steamstatic.com/steam/apps/{customGame.AppId}/header.jpg";
             }
 
             // Plugins
