@@ -33,8 +33,8 @@ namespace EltaVo
 
             try
             {
-                var serverConfig = new EltaVo.Functions.ServerConfig(server.ID);
-                dynamic gameServer = EltaVo.GameServer.Data.Class.Get(server.Game, serverConfig, PluginsList);
+                var serverConfig = new ServerConfig(server.ID);
+                dynamic gameServer = Class.Get(server.Game, serverConfig, PluginsList);
                 if (gameServer == null) return results;
 
                 dynamic query = null;

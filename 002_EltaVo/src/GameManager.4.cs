@@ -30,7 +30,7 @@ namespace EltaVo
             try
             {
                 ServerConfig serverConfig = new ServerConfig(server.ID);
-                dynamic gameServer = GameServer.Data.Class.Get(server.Game, serverConfig, PluginsList);
+                dynamic gameServer = Class.Get(server.Game, serverConfig, PluginsList);
                 
                 if (gameServer == null)
                     return;

@@ -186,17 +186,17 @@ namespace EltaVo.GameServer
         public static CustomSettings Load(string serverId)
         {
             if (string.IsNullOrEmpty(serverId)) return new CustomSettings();
-            string cfgPath = EltaVo.Functions.ServerPath.GetServersConfigs(serverId, "custom.cfg", "");
-            if (!System.IO.File.Exists(cfgPath)) return new CustomSettings();
+            string cfgPath = ServerPath.GetServersConfigs(serverId, "custom.cfg", "");
+            if (!File.Exists(cfgPath)) return new CustomSettings();
 
             // Keys match regardless of case. A later duplicate key overwrites an earlier one.
-            var dict = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
-            foreach (var line in System.IO.File.ReadAllLines(cfgPath))
+            var dict = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var line in File.ReadAllLines(cfgPath))
             {
                 int eq = line.IndexOf('=');
                 // Lines without '=', or starting with it, are skipped. Only the first '=' splits,
                 // so stopcommand="say a=b" gives "say a=b".
-                if (eq > 0) dict[line[..eq].Trim()] = EltaVo.Functions.KeyValueFile.Unquote(line[(eq+1)..].Trim());
+                if (eq > 0) dict[line[..eq].Trim()] = KeyValueFile.Unquote(line[(eq+1)..].Trim());
             }
             return new CustomSettings
             {
@@ -210,11 +210,11 @@ namespace EltaVo.GameServer
 
         public void Save(string serverId)
         {
-            string cfgPath = EltaVo.Functions.ServerPath.GetServersConfigs(serverId, "custom.cfg", "");
+            string cfgPath = ServerPath.GetServersConfigs(serverId, "custom.cfg", "");
             // This creates the server's config folder if it does not exist yet.
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(cfgPath));
+            Directory.CreateDirectory(Path.GetDirectoryName(cfgPath));
             // Each value is written in quotes, and Load removes that one pair again.
-            System.IO.File.WriteAllLines(cfgPath, new[] {
+            File.WriteAllLines(cfgPath, new[] {
                 $"executable=\"{Executable}\"",
                 $"workingdir=\"{WorkingDirectory}\"",
                 $"stopcommand=\"{StopCommand}\"",
