@@ -11,9 +11,6 @@ using EltaVo.GameServer.Query;
 
 namespace EltaVo
 {
-    /// <summary>
-    /// Facilitates interaction of Calling any Games to do something
-    /// </summary>
     public static partial class GameManager
     {
         public static async Task QueryServerAsync(ServerTable server)

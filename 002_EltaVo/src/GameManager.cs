@@ -280,7 +280,7 @@ namespace EltaVo
                         }
                     }
 
-                    // Reconcile server state (cleans PID, symlink, updates status to Stopped)
+                    // Reconcile server state (cleans PID, updates status to Stopped)
                     ReconcileServerState(serverId);
 
                     if (isUnexpected)
@@ -384,7 +384,7 @@ namespace EltaVo
         /// <summary>
         /// Real-time server lifecycle reconciliation.
         /// Checks if historical/metadata shows Started but the process has terminated.
-        /// Cleans PID, symlinks, and updates status to Stopped.
+        /// Cleans PID and updates status to Stopped.
         /// </summary>
         public static void ReconcileServerState(string serverId)
         {
