@@ -29,7 +29,7 @@ namespace EltaVo
             // A non-numeric ID makes this throw before the try block, so the exception reaches the
             // caller and the server status stays unchanged.
             int index = int.Parse(serverId);
-            var serverTable = Servers.FirstOrDefault((ServerTable s) => s.ID == serverId);
+            var serverTable = Servers.FirstOrDefault(s => s.ID == serverId);
             if (serverTable == null)
             {
                 return;
