@@ -11,9 +11,6 @@ using EltaVo.GameServer.Query;
 
 namespace EltaVo
 {
-    /// <summary>
-    /// Facilitates interaction of Calling any Games to do something
-    /// </summary>
     public static partial class GameManager
     {
         public static async Task QueryServerAsync(ServerTable server)
@@ -30,15 +27,15 @@ namespace EltaVo
             try
             {
                 ServerConfig serverConfig = new ServerConfig(server.ID);
-                dynamic p = GameServer.Data.Class.Get(server.Game, serverConfig, PluginsList);
+                dynamic gameServer = Class.Get(server.Game, serverConfig, PluginsList);
                 
-                if (p == null)
+                if (gameServer == null)
                     return;
 
                 dynamic queryMethod = null;
                 // Reading QueryMethod on a plugin that lacks it throws at run time, so the failure
                 // is swallowed and treated as "no query method".
-                try { queryMethod = p.QueryMethod; } catch { }
+                try { queryMethod = gameServer.QueryMethod; } catch { }
                 if (queryMethod == null) return;
                 queryMethod.SetAddressPort(ip, queryPort, 3);
 
