@@ -164,7 +164,7 @@ namespace EltaVo.Daemon
 
                             if (closeCode.HasValue && CloudCloseCodes.TryGetStopReason(closeCode.Value, out string? stopReason))
                             {
-                                if (closeCode.Value == 4001 &&
+                                if (closeCode.Value == CloudCloseCodes.TokenRotated &&
                                     !string.IsNullOrWhiteSpace(sessionState.RotationFailureReason))
                                 {
                                     stopReason = $"Node token rotation failed ({sessionState.RotationFailureReason}). Pair the node again with a new code from the Cloud dashboard.";
@@ -193,7 +193,7 @@ namespace EltaVo.Daemon
 
                     if (closeCode.HasValue && CloudCloseCodes.TryGetStopReason(closeCode.Value, out string? stopReason))
                     {
-                        if (closeCode.Value == 4001 &&
+                        if (closeCode.Value == CloudCloseCodes.TokenRotated &&
                             !string.IsNullOrWhiteSpace(sessionState.RotationFailureReason))
                         {
                             stopReason = $"Node token rotation failed ({sessionState.RotationFailureReason}). Pair the node again with a new code from the Cloud dashboard.";
@@ -230,7 +230,7 @@ namespace EltaVo.Daemon
 
                     if (closeCode.HasValue && CloudCloseCodes.TryGetStopReason(closeCode.Value, out string? stopReason))
                     {
-                        if (closeCode.Value == 4001 &&
+                        if (closeCode.Value == CloudCloseCodes.TokenRotated &&
                             !string.IsNullOrWhiteSpace(sessionState.RotationFailureReason))
                         {
                             stopReason = $"Node token rotation failed ({sessionState.RotationFailureReason}). Pair the node again with a new code from the Cloud dashboard.";
@@ -373,7 +373,7 @@ namespace EltaVo.Daemon
                             }
                             catch (OperationCanceledException) when (sessionState.TokenRotated && !token.IsCancellationRequested)
                             {
-                                return 4001;
+                                return CloudCloseCodes.TokenRotated;
                             }
                             if (result.MessageType == WebSocketMessageType.Close)
                             {

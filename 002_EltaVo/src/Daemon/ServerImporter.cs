@@ -71,7 +71,7 @@ public static class ServerImporter
         // An empty ServerID means no free slot was assigned.
         if (string.IsNullOrEmpty(config.ServerID))
         {
-            return new ImportResult(false, null, $"Server limit reached ({100}).");
+            return new ImportResult(false, null, $"Server limit reached ({ServerConfig.MAX_SERVER}).");
         }
 
         // DayZ servers get their own import
@@ -599,7 +599,7 @@ public static class ServerImporter
         ServerConfig config = new ServerConfig();
         if (string.IsNullOrEmpty(config.ServerID))
         {
-            return new ImportResult(false, null, $"Server limit reached ({100}).");
+            return new ImportResult(false, null, $"Server limit reached ({ServerConfig.MAX_SERVER}).");
         }
 
         string targetServerDir = EltaVo.Functions.ServerPath.GetServers(config.ServerID);
