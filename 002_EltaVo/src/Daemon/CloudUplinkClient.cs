@@ -356,7 +356,7 @@ namespace EltaVo.Daemon
 
             while (ws.State == WebSocketState.Open && !token.IsCancellationRequested)
             {
-                using (var ms = new System.IO.MemoryStream())
+                using (var ms = new MemoryStream())
                 {
                     WebSocketReceiveResult result;
                     using (CancellationTokenSource? postRotateCloseCts = sessionState.TokenRotated
@@ -396,7 +396,7 @@ namespace EltaVo.Daemon
                         while (!result.EndOfMessage);
                     }
 
-                    ms.Seek(0, System.IO.SeekOrigin.Begin);
+                    ms.Seek(0, SeekOrigin.Begin);
                     string jsonString = Encoding.UTF8.GetString(ms.ToArray());
 
                     if (TryHandleRotateNodeTokenFrame(jsonString, out bool rotated, out string? rotationFailureReason))
@@ -852,9 +852,9 @@ namespace EltaVo.Daemon
                     {
                         string configPathFile = ServerPath.GetServersConfigs(serverId, "EltaVo.cfg");
                         Dictionary<string, string> configPayload = new Dictionary<string, string>();
-                        if (System.IO.File.Exists(configPathFile))
+                        if (File.Exists(configPathFile))
                         {
-                            foreach (string line in System.IO.File.ReadAllLines(configPathFile))
+                            foreach (string line in File.ReadAllLines(configPathFile))
                             {
                                 if (string.IsNullOrWhiteSpace(line) || line.TrimStart().StartsWith("#") || line.TrimStart().StartsWith("//")) continue;
                                 int splitIdx = line.IndexOf('=');
@@ -872,9 +872,9 @@ namespace EltaVo.Daemon
                 case "SAVE_CONFIG":
                     {
                         string cfgPath = ServerPath.GetServersConfigs(serverId, "EltaVo.cfg");
-                        if (System.IO.File.Exists(cfgPath) && root.TryGetProperty("config", out var cfgEl) && cfgEl.ValueKind == JsonValueKind.Object)
+                        if (File.Exists(cfgPath) && root.TryGetProperty("config", out var cfgEl) && cfgEl.ValueKind == JsonValueKind.Object)
                         {
-                            var lines = System.IO.File.ReadAllLines(cfgPath).ToList();
+                            var lines = File.ReadAllLines(cfgPath).ToList();
                             var newLines = new List<string>();
                             foreach (string ln in lines)
                             {
@@ -895,7 +895,7 @@ namespace EltaVo.Daemon
                                 }
                                 newLines.Add(ln);
                             }
-                            System.IO.File.WriteAllLines(cfgPath, newLines);
+                            File.WriteAllLines(cfgPath, newLines);
                             await GameManager.LoadServers();
                             return new ActionExecutionResult { Success = true, Message = "Configuration updated." };
                         }
@@ -909,9 +909,9 @@ namespace EltaVo.Daemon
                         foreach (string suffix in targetSuffixes)
                         {
                             string fullPathCheck = Path.Combine(serverBaseDir, suffix);
-                            if (System.IO.File.Exists(fullPathCheck))
+                            if (File.Exists(fullPathCheck))
                             {
-                                string cfgContent = System.IO.File.ReadAllText(fullPathCheck);
+                                string cfgContent = File.ReadAllText(fullPathCheck);
                                 return new ActionExecutionResult { Success = true, Message = "Game config retrieved", Data = new { success = true, fileName = suffix, path = fullPathCheck, content = cfgContent } };
                             }
                         }
@@ -926,11 +926,11 @@ namespace EltaVo.Daemon
                         foreach (string suffix in targetSuffixes)
                         {
                             string savePath = Path.Combine(serverBaseDir, suffix);
-                            if (System.IO.File.Exists(savePath))
+                            if (File.Exists(savePath))
                             {
                                 if (suffix.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
-                                    _ = System.Text.Json.JsonDocument.Parse(contentStr);
-                                System.IO.File.WriteAllText(savePath, contentStr);
+                                    _ = JsonDocument.Parse(contentStr);
+                                File.WriteAllText(savePath, contentStr);
                                 return new ActionExecutionResult { Success = true, Message = $"Saved {suffix} successfully." };
                             }
                         }
@@ -951,13 +951,13 @@ namespace EltaVo.Daemon
                         string jsonPath = Path.Combine(svPath, "enshrouded_server.json");
                         var bans = new List<string>();
 
-                        if (System.IO.File.Exists(jsonPath))
+                        if (File.Exists(jsonPath))
                         {
                             try
                             {
-                                using var doc = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(jsonPath));
+                                using var doc = JsonDocument.Parse(File.ReadAllText(jsonPath));
                                 var banRoot = doc.RootElement;
-                                if (banRoot.TryGetProperty("bans", out var bansEl) && bansEl.ValueKind == System.Text.Json.JsonValueKind.Array)
+                                if (banRoot.TryGetProperty("bans", out var bansEl) && bansEl.ValueKind == JsonValueKind.Array)
                                 {
                                     foreach (var b in bansEl.EnumerateArray())
                                         bans.Add(b.GetString() ?? "");
@@ -968,8 +968,8 @@ namespace EltaVo.Daemon
                         else
                         {
                             string banFilePath = Path.Combine(svPath, "ban.txt");
-                            if (System.IO.File.Exists(banFilePath))
-                                bans = System.IO.File.ReadAllLines(banFilePath).Where(l => !string.IsNullOrWhiteSpace(l)).ToList();
+                            if (File.Exists(banFilePath))
+                                bans = File.ReadAllLines(banFilePath).Where(l => !string.IsNullOrWhiteSpace(l)).ToList();
                         }
 
                         return new ActionExecutionResult { Success = true, Message = "Bans list retrieved", Data = new { game = sTab?.Game, total = bans.Count, bans = bans } };
@@ -983,21 +983,21 @@ namespace EltaVo.Daemon
 
                         if (!string.IsNullOrWhiteSpace(userToBan))
                         {
-                            if (System.IO.File.Exists(jsonPath))
+                            if (File.Exists(jsonPath))
                             {
-                                var cfgObj = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(jsonPath));
+                                var cfgObj = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(jsonPath));
                                 var banArray = cfgObj["bans"] as Newtonsoft.Json.Linq.JArray ?? new Newtonsoft.Json.Linq.JArray();
                                 if (!banArray.Any(t => t.ToString().Equals(userToBan, StringComparison.OrdinalIgnoreCase)))
                                 {
                                     banArray.Add(userToBan);
                                     cfgObj["bans"] = banArray;
-                                    System.IO.File.WriteAllText(jsonPath, cfgObj.ToString(Newtonsoft.Json.Formatting.Indented));
+                                    File.WriteAllText(jsonPath, cfgObj.ToString(Newtonsoft.Json.Formatting.Indented));
                                 }
                             }
                             else
                             {
                                 string banFilePath = Path.Combine(svPath, "ban.txt");
-                                System.IO.File.AppendAllLines(banFilePath, new[] { userToBan });
+                                File.AppendAllLines(banFilePath, new[] { userToBan });
                             }
                             return new ActionExecutionResult { Success = true, Message = $"Banned '{userToBan}' on server #{serverId}" };
                         }
@@ -1012,26 +1012,26 @@ namespace EltaVo.Daemon
 
                         if (!string.IsNullOrWhiteSpace(userToUnban))
                         {
-                            if (System.IO.File.Exists(jsonPath))
+                            if (File.Exists(jsonPath))
                             {
-                                var cfgObj = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(jsonPath));
+                                var cfgObj = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(jsonPath));
                                 if (cfgObj["bans"] is Newtonsoft.Json.Linq.JArray banArray)
                                 {
                                     var tokenToRm = banArray.FirstOrDefault(t => t.ToString().Equals(userToUnban, StringComparison.OrdinalIgnoreCase));
                                     if (tokenToRm != null)
                                     {
                                         banArray.Remove(tokenToRm);
-                                        System.IO.File.WriteAllText(jsonPath, cfgObj.ToString(Newtonsoft.Json.Formatting.Indented));
+                                        File.WriteAllText(jsonPath, cfgObj.ToString(Newtonsoft.Json.Formatting.Indented));
                                     }
                                 }
                             }
                             else
                             {
                                 string banFilePath = Path.Combine(svPath, "ban.txt");
-                                if (System.IO.File.Exists(banFilePath))
+                                if (File.Exists(banFilePath))
                                 {
-                                    var lines = System.IO.File.ReadAllLines(banFilePath).Where(l => !l.Equals(userToUnban, StringComparison.OrdinalIgnoreCase)).ToList();
-                                    System.IO.File.WriteAllLines(banFilePath, lines);
+                                    var lines = File.ReadAllLines(banFilePath).Where(l => !l.Equals(userToUnban, StringComparison.OrdinalIgnoreCase)).ToList();
+                                    File.WriteAllLines(banFilePath, lines);
                                 }
                             }
                             return new ActionExecutionResult { Success = true, Message = $"Unbanned '{userToUnban}' on server #{serverId}" };
@@ -1099,7 +1099,7 @@ namespace EltaVo.Daemon
                         if (serverServer == null)
                             return new ActionExecutionResult { Success = false, Message = $"Server #{serverId} not found" };
                         
-                        var modsList = new EltaVo.Functions.ModManager(serverId, serverServer.AppId).GetInstalledMods();
+                        var modsList = new ModManager(serverId, serverServer.AppId).GetInstalledMods();
                         return new ActionExecutionResult { Success = true, Message = $"Mods retrieved", Data = new { total = modsList.Count, mods = modsList } };
                     }
 
@@ -1109,7 +1109,7 @@ namespace EltaVo.Daemon
                         if (serverServer == null)
                             return new ActionExecutionResult { Success = false, Message = $"Server #{serverId} not found" };
                         
-                        int updatedCount = await new EltaVo.Functions.ModManager(serverId, serverServer.AppId).UpdateAllMods();
+                        int updatedCount = await new ModManager(serverId, serverServer.AppId).UpdateAllMods();
                         return new ActionExecutionResult { Success = true, Message = $"Updated {updatedCount} mod(s)", Data = new { updatedCount = updatedCount } };
                     }
 

@@ -112,7 +112,7 @@ namespace EltaVo.Daemon
                     job.AddLog("Server directories and configuration files provisioned.");
 
                     // 4. Instantiate the game server plugin and execute installer
-                    var server = EltaVo.GameServer.Data.Class.Get(game, serverConfig, GameManager.PluginsList);
+                    var server = Class.Get(game, serverConfig, GameManager.PluginsList);
                     // An unknown game leaves the provisioned directory and config in place and
                     // ends the job as failed.
                     if (server == null)

@@ -205,10 +205,10 @@ public static class ServerImporter
 
         try
         {
-            string serversDir = EltaVo.Functions.ServerPath.GetServers(config.ServerID, string.Empty, string.Empty);
-            string serverFilesDir = EltaVo.Functions.ServerPath.GetServersServerFiles(config.ServerID);
+            string serversDir = ServerPath.GetServers(config.ServerID, string.Empty, string.Empty);
+            string serverFilesDir = ServerPath.GetServersServerFiles(config.ServerID);
             Directory.CreateDirectory(serversDir);
-            Directory.CreateDirectory(EltaVo.Functions.ServerPath.GetServersConfigs(config.ServerID));
+            Directory.CreateDirectory(ServerPath.GetServersConfigs(config.ServerID));
 
             // A junction is only made when the source is not already the slot's own folder, which
             // would otherwise link a folder to itself.
@@ -602,9 +602,9 @@ public static class ServerImporter
             return new ImportResult(false, null, $"Server limit reached ({ServerConfig.MAX_SERVER}).");
         }
 
-        string targetServerDir = EltaVo.Functions.ServerPath.GetServers(config.ServerID);
-        string targetConfigsDir = EltaVo.Functions.ServerPath.GetServersConfigs(config.ServerID);
-        string targetServerFiles = EltaVo.Functions.ServerPath.GetServersServerFiles(config.ServerID);
+        string targetServerDir = ServerPath.GetServers(config.ServerID);
+        string targetConfigsDir = ServerPath.GetServersConfigs(config.ServerID);
+        string targetServerFiles = ServerPath.GetServersServerFiles(config.ServerID);
 
         try
         {
