@@ -530,16 +530,16 @@ namespace EltaVo.Daemon
 
                 Logger.Log(serverId, $"[TELROVEL-Cloud] Received remote command '{action}' (ID: {commandId})");
 
-                string act2 = action.ToUpperInvariant();
-                if (act2 == "EXECUTE_SERVER_ACTION")
+                string normalizedAction = action.ToUpperInvariant();
+                if (normalizedAction == "EXECUTE_SERVER_ACTION")
                 {
                     await HandleExecuteServerActionAsync(root, requestId);
                 }
-                else if (act2 == "QUERY_AUDIT_LOG")
+                else if (normalizedAction == "QUERY_AUDIT_LOG")
                 {
                     await HandleQueryAuditLogAsync(root, requestId);
                 }
-                else if (act2 == "AUTH_USER_CHALLENGE")
+                else if (normalizedAction == "AUTH_USER_CHALLENGE")
                 {
                     await HandleAuthUserChallengeAsync(root, requestId);
                 }
@@ -551,19 +551,19 @@ namespace EltaVo.Daemon
 
                     if (AppConfig.MasterNodeEnabled && !string.IsNullOrWhiteSpace(subUserId))
                     {
-                        if (!MasterNodeDbService.Instance.CheckPermission(subUserId, serverId, act2))
+                        if (!MasterNodeDbService.Instance.CheckPermission(subUserId, serverId, normalizedAction))
                         {
-                            MasterNodeDbService.Instance.LogAudit(string.IsNullOrWhiteSpace(subUsername) ? subUserId : subUsername, actorIp, act2, serverId, "Permission denied: Insufficient privileges.");
+                            MasterNodeDbService.Instance.LogAudit(string.IsNullOrWhiteSpace(subUsername) ? subUserId : subUsername, actorIp, normalizedAction, serverId, "Permission denied: Insufficient privileges.");
                             await SendCommandResponseAsync(commandId, serverId, false, "Forbidden: Insufficient permissions.");
                             return;
                         }
                     }
 
-                    var result = await ExecuteServerActionCoreAsync(act2, serverId, root, commandId);
+                    var result = await ExecuteServerActionCoreAsync(normalizedAction, serverId, root, commandId);
                     if (AppConfig.MasterNodeEnabled)
                     {
                         string logUser = !string.IsNullOrWhiteSpace(subUsername) ? subUsername : (!string.IsNullOrWhiteSpace(subUserId) ? subUserId : "OWNER");
-                        MasterNodeDbService.Instance.LogAudit(logUser, actorIp, act2, serverId, result.Message);
+                        MasterNodeDbService.Instance.LogAudit(logUser, actorIp, normalizedAction, serverId, result.Message);
                     }
                     await SendCommandResponseAsync(commandId, serverId, result.Success, result.Message, result.Data);
                 }
@@ -791,23 +791,23 @@ namespace EltaVo.Daemon
                 case "SEND_COMMAND":
                     {
                         string cmdLine = root.TryGetProperty("command", out var cEl) ? (cEl.GetString() ?? "") : "";
-                        if (int.TryParse(serverId, out int intSid) && !string.IsNullOrWhiteSpace(cmdLine))
+                        if (int.TryParse(serverId, out int numericId) && !string.IsNullOrWhiteSpace(cmdLine))
                         {
-                            ServerMetadata serverMeta = GameManager.GetServerMetadata(intSid);
+                            ServerMetadata serverMeta = GameManager.GetServerMetadata(numericId);
                             if (serverMeta?.Process != null && !serverMeta.Process.HasExited)
                             {
-                                var (succRconStatus, rconResStatus) = await EltaVo.Functions.Rcon.RconManager.Instance.ExecuteAsync(intSid, cmdLine);
-                                if (succRconStatus)
+                                var (rconSucceeded, rconResponse) = await EltaVo.Functions.Rcon.RconManager.Instance.ExecuteAsync(numericId, cmdLine);
+                                if (rconSucceeded)
                                 {
-                                    serverMeta.ServerConsole?.Add($"> {cmdLine}\r\n{rconResStatus}");
+                                    serverMeta.ServerConsole?.Add($"> {cmdLine}\r\n{rconResponse}");
                                     await SendMessageAsync(new
                                     {
                                         type = "CONSOLE_OUTPUT",
                                         commandId,
                                         serverId,
-                                        chunk = $"\r\n> {cmdLine}\r\n{rconResStatus}\r\n"
+                                        chunk = $"\r\n> {cmdLine}\r\n{rconResponse}\r\n"
                                     });
-                                    return new ActionExecutionResult { Success = true, Message = rconResStatus, Data = rconResStatus };
+                                    return new ActionExecutionResult { Success = true, Message = rconResponse, Data = rconResponse };
                                 }
                                 else
                                 {
@@ -823,20 +823,20 @@ namespace EltaVo.Daemon
                 case "CONSOLE_READ":
                 case "GET_CONSOLE":
                     {
-                        if (int.TryParse(serverId, out int consSidAct))
+                        if (int.TryParse(serverId, out int numericId))
                         {
-                            ServerMetadata meta = GameManager.GetServerMetadata(consSidAct);
-                            string consOut = meta?.ServerConsole != null ? meta.ServerConsole.Get() : "";
-                            if (string.IsNullOrWhiteSpace(consOut))
-                                consOut = ApiServer.GetFallbackServerLogTail(serverId, 120);
+                            ServerMetadata meta = GameManager.GetServerMetadata(numericId);
+                            string consoleOutput = meta?.ServerConsole != null ? meta.ServerConsole.Get() : "";
+                            if (string.IsNullOrWhiteSpace(consoleOutput))
+                                consoleOutput = ApiServer.GetFallbackServerLogTail(serverId, 120);
                             await SendMessageAsync(new
                             {
                                 type = "CONSOLE_OUTPUT",
                                 commandId,
                                 serverId,
-                                chunk = consOut
+                                chunk = consoleOutput
                             });
-                            return new ActionExecutionResult { Success = true, Message = "Console output retrieved.", Data = consOut };
+                            return new ActionExecutionResult { Success = true, Message = "Console output retrieved.", Data = consoleOutput };
                         }
                         await SendMessageAsync(new
                         {
@@ -940,13 +940,13 @@ namespace EltaVo.Daemon
                 case "GET_PLAYERS":
                     {
                         var playersList = await GameManager.GetServerPlayersAsync(serverId);
-                        var sTab = GameManager.Servers.FirstOrDefault(s => s.ID == serverId);
-                        return new ActionExecutionResult { Success = true, Message = "Players list retrieved", Data = new { game = sTab?.Game, query = sTab?.DisplayPlayers, total = playersList.Count, players = playersList } };
+                        var server = GameManager.Servers.FirstOrDefault(s => s.ID == serverId);
+                        return new ActionExecutionResult { Success = true, Message = "Players list retrieved", Data = new { game = server?.Game, query = server?.DisplayPlayers, total = playersList.Count, players = playersList } };
                     }
 
                 case "GET_BANS":
                     {
-                        var sTab = GameManager.Servers.FirstOrDefault(s => s.ID == serverId);
+                        var server = GameManager.Servers.FirstOrDefault(s => s.ID == serverId);
                         string svPath = ServerPath.GetServersServerFiles(serverId);
                         string jsonPath = Path.Combine(svPath, "enshrouded_server.json");
                         var bans = new List<string>();
@@ -972,7 +972,7 @@ namespace EltaVo.Daemon
                                 bans = File.ReadAllLines(banFilePath).Where(l => !string.IsNullOrWhiteSpace(l)).ToList();
                         }
 
-                        return new ActionExecutionResult { Success = true, Message = "Bans list retrieved", Data = new { game = sTab?.Game, total = bans.Count, bans = bans } };
+                        return new ActionExecutionResult { Success = true, Message = "Bans list retrieved", Data = new { game = server?.Game, total = bans.Count, bans = bans } };
                     }
 
                 case "ADD_BAN":
@@ -1017,10 +1017,10 @@ namespace EltaVo.Daemon
                                 var cfgObj = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(jsonPath));
                                 if (cfgObj["bans"] is Newtonsoft.Json.Linq.JArray banArray)
                                 {
-                                    var tokenToRm = banArray.FirstOrDefault(t => t.ToString().Equals(userToUnban, StringComparison.OrdinalIgnoreCase));
-                                    if (tokenToRm != null)
+                                    var banEntry = banArray.FirstOrDefault(t => t.ToString().Equals(userToUnban, StringComparison.OrdinalIgnoreCase));
+                                    if (banEntry != null)
                                     {
-                                        banArray.Remove(tokenToRm);
+                                        banArray.Remove(banEntry);
                                         File.WriteAllText(jsonPath, cfgObj.ToString(Newtonsoft.Json.Formatting.Indented));
                                     }
                                 }
@@ -1095,21 +1095,21 @@ namespace EltaVo.Daemon
 
                 case "GET_MODS":
                     {
-                        var serverServer = GameManager.Servers.FirstOrDefault(s => s.ID == serverId);
-                        if (serverServer == null)
+                        var server = GameManager.Servers.FirstOrDefault(s => s.ID == serverId);
+                        if (server == null)
                             return new ActionExecutionResult { Success = false, Message = $"Server #{serverId} not found" };
                         
-                        var modsList = new ModManager(serverId, serverServer.AppId).GetInstalledMods();
+                        var modsList = new ModManager(serverId, server.AppId).GetInstalledMods();
                         return new ActionExecutionResult { Success = true, Message = $"Mods retrieved", Data = new { total = modsList.Count, mods = modsList } };
                     }
 
                 case "UPDATE_MODS":
                     {
-                        var serverServer = GameManager.Servers.FirstOrDefault(s => s.ID == serverId);
-                        if (serverServer == null)
+                        var server = GameManager.Servers.FirstOrDefault(s => s.ID == serverId);
+                        if (server == null)
                             return new ActionExecutionResult { Success = false, Message = $"Server #{serverId} not found" };
                         
-                        int updatedCount = await new ModManager(serverId, serverServer.AppId).UpdateAllMods();
+                        int updatedCount = await new ModManager(serverId, server.AppId).UpdateAllMods();
                         return new ActionExecutionResult { Success = true, Message = $"Updated {updatedCount} mod(s)", Data = new { updatedCount = updatedCount } };
                     }
 

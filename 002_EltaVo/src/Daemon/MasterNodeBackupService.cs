@@ -116,9 +116,9 @@ namespace EltaVo.Daemon
                         if (Directory.Exists(configsPath))
                         {
                             var configFiles = Directory.GetFiles(configsPath, "*.*", SearchOption.AllDirectories);
-                            foreach (var filePathCfg in configFiles)
+                            foreach (var configFilePath in configFiles)
                             {
-                                string relativePath = Path.GetRelativePath(configsPath, filePathCfg);
+                                string relativePath = Path.GetRelativePath(configsPath, configFilePath);
                                 // Entry names use forward slashes because restore selects config
                                 // files by the "configs/" prefix.
                                 string entryPath = Path.Combine("configs", relativePath).Replace("\\", "/");
@@ -126,7 +126,7 @@ namespace EltaVo.Daemon
                                 var cfgEntry = archive.CreateEntry(entryPath, CompressionLevel.Optimal);
                                 // FileShare.ReadWrite allows config files that another handle has
                                 // open for writing to still be read.
-                                using (var cfgSourceStream = new FileStream(filePathCfg, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                                using (var cfgSourceStream = new FileStream(configFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                                 using (var entryDestStream = cfgEntry.Open())
                                 {
                                     cfgSourceStream.CopyTo(entryDestStream);

@@ -267,7 +267,7 @@ public static class ServerImporter
         foreach (string port in new[] { req.Port, req.QueryPort })
         {
             // Ports must parse as integers in the range 1 to 65535; blank ports are allowed.
-            if (!string.IsNullOrWhiteSpace(port) && (!int.TryParse(port, out int valueInt) || valueInt < 1 || valueInt > 65535))
+            if (!string.IsNullOrWhiteSpace(port) && (!int.TryParse(port, out int portNumber) || portNumber < 1 || portNumber > 65535))
             {
                 return $"Port '{port}' must be a number between 1 and 65535.";
             }
