@@ -184,8 +184,7 @@ public static class ServerImporter
                         gamePortStr = gamePort.ToString();
                         // The query port is the game port plus 24714, e.g. 2302 gives 27016,
                         // matching the defaults above.
-                        int queryPort = gamePort + 24714;
-                        queryPortStr = queryPort.ToString();
+                        queryPortStr = (gamePort + 24714).ToString();
                     }
                 }
             }
@@ -494,8 +493,7 @@ public static class ServerImporter
                         {
                             int gamePort = gp.GetInt32();
                             port = gamePort.ToString();
-                            int qp = gamePort + 24714;
-                            queryPort = qp.ToString();
+                            queryPort = (gamePort + 24714).ToString();
                         }
                     }
                 }
