@@ -164,7 +164,7 @@ namespace EltaVo.Daemon
 
                             if (closeCode.HasValue && CloudCloseCodes.TryGetStopReason(closeCode.Value, out string? stopReason))
                             {
-                                if (closeCode.Value == 4001 &&
+                                if (closeCode.Value == CloudCloseCodes.TokenRotated &&
                                     !string.IsNullOrWhiteSpace(sessionState.RotationFailureReason))
                                 {
                                     stopReason = $"Node token rotation failed ({sessionState.RotationFailureReason}). Pair the node again with a new code from the Cloud dashboard.";
@@ -193,7 +193,7 @@ namespace EltaVo.Daemon
 
                     if (closeCode.HasValue && CloudCloseCodes.TryGetStopReason(closeCode.Value, out string? stopReason))
                     {
-                        if (closeCode.Value == 4001 &&
+                        if (closeCode.Value == CloudCloseCodes.TokenRotated &&
                             !string.IsNullOrWhiteSpace(sessionState.RotationFailureReason))
                         {
                             stopReason = $"Node token rotation failed ({sessionState.RotationFailureReason}). Pair the node again with a new code from the Cloud dashboard.";
@@ -230,7 +230,7 @@ namespace EltaVo.Daemon
 
                     if (closeCode.HasValue && CloudCloseCodes.TryGetStopReason(closeCode.Value, out string? stopReason))
                     {
-                        if (closeCode.Value == 4001 &&
+                        if (closeCode.Value == CloudCloseCodes.TokenRotated &&
                             !string.IsNullOrWhiteSpace(sessionState.RotationFailureReason))
                         {
                             stopReason = $"Node token rotation failed ({sessionState.RotationFailureReason}). Pair the node again with a new code from the Cloud dashboard.";
@@ -356,7 +356,7 @@ namespace EltaVo.Daemon
 
             while (ws.State == WebSocketState.Open && !token.IsCancellationRequested)
             {
-                using (var ms = new System.IO.MemoryStream())
+                using (var ms = new MemoryStream())
                 {
                     WebSocketReceiveResult result;
                     using (CancellationTokenSource? postRotateCloseCts = sessionState.TokenRotated
@@ -373,7 +373,7 @@ namespace EltaVo.Daemon
                             }
                             catch (OperationCanceledException) when (sessionState.TokenRotated && !token.IsCancellationRequested)
                             {
-                                return 4001;
+                                return CloudCloseCodes.TokenRotated;
                             }
                             if (result.MessageType == WebSocketMessageType.Close)
                             {
@@ -396,7 +396,7 @@ namespace EltaVo.Daemon
                         while (!result.EndOfMessage);
                     }
 
-                    ms.Seek(0, System.IO.SeekOrigin.Begin);
+                    ms.Seek(0, SeekOrigin.Begin);
                     string jsonString = Encoding.UTF8.GetString(ms.ToArray());
 
                     if (TryHandleRotateNodeTokenFrame(jsonString, out bool rotated, out string? rotationFailureReason))
@@ -530,16 +530,16 @@ namespace EltaVo.Daemon
 
                 Logger.Log(serverId, $"[TELROVEL-Cloud] Received remote command '{action}' (ID: {commandId})");
 
-                string act2 = action.ToUpperInvariant();
-                if (act2 == "EXECUTE_SERVER_ACTION")
+                string normalizedAction = action.ToUpperInvariant();
+                if (normalizedAction == "EXECUTE_SERVER_ACTION")
                 {
                     await HandleExecuteServerActionAsync(root, requestId);
                 }
-                else if (act2 == "QUERY_AUDIT_LOG")
+                else if (normalizedAction == "QUERY_AUDIT_LOG")
                 {
                     await HandleQueryAuditLogAsync(root, requestId);
                 }
-                else if (act2 == "AUTH_USER_CHALLENGE")
+                else if (normalizedAction == "AUTH_USER_CHALLENGE")
                 {
                     await HandleAuthUserChallengeAsync(root, requestId);
                 }
@@ -551,19 +551,19 @@ namespace EltaVo.Daemon
 
                     if (AppConfig.MasterNodeEnabled && !string.IsNullOrWhiteSpace(subUserId))
                     {
-                        if (!MasterNodeDbService.Instance.CheckPermission(subUserId, serverId, act2))
+                        if (!MasterNodeDbService.Instance.CheckPermission(subUserId, serverId, normalizedAction))
                         {
-                            MasterNodeDbService.Instance.LogAudit(string.IsNullOrWhiteSpace(subUsername) ? subUserId : subUsername, actorIp, act2, serverId, "Permission denied: Insufficient privileges.");
+                            MasterNodeDbService.Instance.LogAudit(string.IsNullOrWhiteSpace(subUsername) ? subUserId : subUsername, actorIp, normalizedAction, serverId, "Permission denied: Insufficient privileges.");
                             await SendCommandResponseAsync(commandId, serverId, false, "Forbidden: Insufficient permissions.");
                             return;
                         }
                     }
 
-                    var result = await ExecuteServerActionCoreAsync(act2, serverId, root, commandId);
+                    var result = await ExecuteServerActionCoreAsync(normalizedAction, serverId, root, commandId);
                     if (AppConfig.MasterNodeEnabled)
                     {
                         string logUser = !string.IsNullOrWhiteSpace(subUsername) ? subUsername : (!string.IsNullOrWhiteSpace(subUserId) ? subUserId : "OWNER");
-                        MasterNodeDbService.Instance.LogAudit(logUser, actorIp, act2, serverId, result.Message);
+                        MasterNodeDbService.Instance.LogAudit(logUser, actorIp, normalizedAction, serverId, result.Message);
                     }
                     await SendCommandResponseAsync(commandId, serverId, result.Success, result.Message, result.Data);
                 }
@@ -791,23 +791,23 @@ namespace EltaVo.Daemon
                 case "SEND_COMMAND":
                     {
                         string cmdLine = root.TryGetProperty("command", out var cEl) ? (cEl.GetString() ?? "") : "";
-                        if (int.TryParse(serverId, out int intSid) && !string.IsNullOrWhiteSpace(cmdLine))
+                        if (int.TryParse(serverId, out int numericId) && !string.IsNullOrWhiteSpace(cmdLine))
                         {
-                            ServerMetadata serverMeta = GameManager.GetServerMetadata(intSid);
+                            ServerMetadata serverMeta = GameManager.GetServerMetadata(numericId);
                             if (serverMeta?.Process != null && !serverMeta.Process.HasExited)
                             {
-                                var (succRconStatus, rconResStatus) = await EltaVo.Functions.Rcon.RconManager.Instance.ExecuteAsync(intSid, cmdLine);
-                                if (succRconStatus)
+                                var (rconSucceeded, rconResponse) = await EltaVo.Functions.Rcon.RconManager.Instance.ExecuteAsync(numericId, cmdLine);
+                                if (rconSucceeded)
                                 {
-                                    serverMeta.ServerConsole?.Add($"> {cmdLine}\r\n{rconResStatus}");
+                                    serverMeta.ServerConsole?.Add($"> {cmdLine}\r\n{rconResponse}");
                                     await SendMessageAsync(new
                                     {
                                         type = "CONSOLE_OUTPUT",
                                         commandId,
                                         serverId,
-                                        chunk = $"\r\n> {cmdLine}\r\n{rconResStatus}\r\n"
+                                        chunk = $"\r\n> {cmdLine}\r\n{rconResponse}\r\n"
                                     });
-                                    return new ActionExecutionResult { Success = true, Message = rconResStatus, Data = rconResStatus };
+                                    return new ActionExecutionResult { Success = true, Message = rconResponse, Data = rconResponse };
                                 }
                                 else
                                 {
@@ -823,20 +823,20 @@ namespace EltaVo.Daemon
                 case "CONSOLE_READ":
                 case "GET_CONSOLE":
                     {
-                        if (int.TryParse(serverId, out int consSidAct))
+                        if (int.TryParse(serverId, out int numericId))
                         {
-                            ServerMetadata meta = GameManager.GetServerMetadata(consSidAct);
-                            string consOut = meta?.ServerConsole != null ? meta.ServerConsole.Get() : "";
-                            if (string.IsNullOrWhiteSpace(consOut))
-                                consOut = ApiServer.GetFallbackServerLogTail(serverId, 120);
+                            ServerMetadata meta = GameManager.GetServerMetadata(numericId);
+                            string consoleOutput = meta?.ServerConsole != null ? meta.ServerConsole.Get() : "";
+                            if (string.IsNullOrWhiteSpace(consoleOutput))
+                                consoleOutput = ApiServer.GetFallbackServerLogTail(serverId, 120);
                             await SendMessageAsync(new
                             {
                                 type = "CONSOLE_OUTPUT",
                                 commandId,
                                 serverId,
-                                chunk = consOut
+                                chunk = consoleOutput
                             });
-                            return new ActionExecutionResult { Success = true, Message = "Console output retrieved.", Data = consOut };
+                            return new ActionExecutionResult { Success = true, Message = "Console output retrieved.", Data = consoleOutput };
                         }
                         await SendMessageAsync(new
                         {
@@ -852,9 +852,9 @@ namespace EltaVo.Daemon
                     {
                         string configPathFile = ServerPath.GetServersConfigs(serverId, "EltaVo.cfg");
                         Dictionary<string, string> configPayload = new Dictionary<string, string>();
-                        if (System.IO.File.Exists(configPathFile))
+                        if (File.Exists(configPathFile))
                         {
-                            foreach (string line in System.IO.File.ReadAllLines(configPathFile))
+                            foreach (string line in File.ReadAllLines(configPathFile))
                             {
                                 if (string.IsNullOrWhiteSpace(line) || line.TrimStart().StartsWith("#") || line.TrimStart().StartsWith("//")) continue;
                                 int splitIdx = line.IndexOf('=');
@@ -872,9 +872,9 @@ namespace EltaVo.Daemon
                 case "SAVE_CONFIG":
                     {
                         string cfgPath = ServerPath.GetServersConfigs(serverId, "EltaVo.cfg");
-                        if (System.IO.File.Exists(cfgPath) && root.TryGetProperty("config", out var cfgEl) && cfgEl.ValueKind == JsonValueKind.Object)
+                        if (File.Exists(cfgPath) && root.TryGetProperty("config", out var cfgEl) && cfgEl.ValueKind == JsonValueKind.Object)
                         {
-                            var lines = System.IO.File.ReadAllLines(cfgPath).ToList();
+                            var lines = File.ReadAllLines(cfgPath).ToList();
                             var newLines = new List<string>();
                             foreach (string ln in lines)
                             {
@@ -895,7 +895,7 @@ namespace EltaVo.Daemon
                                 }
                                 newLines.Add(ln);
                             }
-                            System.IO.File.WriteAllLines(cfgPath, newLines);
+                            File.WriteAllLines(cfgPath, newLines);
                             await GameManager.LoadServers();
                             return new ActionExecutionResult { Success = true, Message = "Configuration updated." };
                         }
@@ -909,9 +909,9 @@ namespace EltaVo.Daemon
                         foreach (string suffix in targetSuffixes)
                         {
                             string fullPathCheck = Path.Combine(serverBaseDir, suffix);
-                            if (System.IO.File.Exists(fullPathCheck))
+                            if (File.Exists(fullPathCheck))
                             {
-                                string cfgContent = System.IO.File.ReadAllText(fullPathCheck);
+                                string cfgContent = File.ReadAllText(fullPathCheck);
                                 return new ActionExecutionResult { Success = true, Message = "Game config retrieved", Data = new { success = true, fileName = suffix, path = fullPathCheck, content = cfgContent } };
                             }
                         }
@@ -926,11 +926,11 @@ namespace EltaVo.Daemon
                         foreach (string suffix in targetSuffixes)
                         {
                             string savePath = Path.Combine(serverBaseDir, suffix);
-                            if (System.IO.File.Exists(savePath))
+                            if (File.Exists(savePath))
                             {
                                 if (suffix.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
-                                    _ = System.Text.Json.JsonDocument.Parse(contentStr);
-                                System.IO.File.WriteAllText(savePath, contentStr);
+                                    _ = JsonDocument.Parse(contentStr);
+                                File.WriteAllText(savePath, contentStr);
                                 return new ActionExecutionResult { Success = true, Message = $"Saved {suffix} successfully." };
                             }
                         }
@@ -940,24 +940,24 @@ namespace EltaVo.Daemon
                 case "GET_PLAYERS":
                     {
                         var playersList = await GameManager.GetServerPlayersAsync(serverId);
-                        var sTab = GameManager.Servers.FirstOrDefault(s => s.ID == serverId);
-                        return new ActionExecutionResult { Success = true, Message = "Players list retrieved", Data = new { game = sTab?.Game, query = sTab?.DisplayPlayers, total = playersList.Count, players = playersList } };
+                        var server = GameManager.Servers.FirstOrDefault(s => s.ID == serverId);
+                        return new ActionExecutionResult { Success = true, Message = "Players list retrieved", Data = new { game = server?.Game, query = server?.DisplayPlayers, total = playersList.Count, players = playersList } };
                     }
 
                 case "GET_BANS":
                     {
-                        var sTab = GameManager.Servers.FirstOrDefault(s => s.ID == serverId);
+                        var server = GameManager.Servers.FirstOrDefault(s => s.ID == serverId);
                         string svPath = ServerPath.GetServersServerFiles(serverId);
                         string jsonPath = Path.Combine(svPath, "enshrouded_server.json");
                         var bans = new List<string>();
 
-                        if (System.IO.File.Exists(jsonPath))
+                        if (File.Exists(jsonPath))
                         {
                             try
                             {
-                                using var doc = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(jsonPath));
+                                using var doc = JsonDocument.Parse(File.ReadAllText(jsonPath));
                                 var banRoot = doc.RootElement;
-                                if (banRoot.TryGetProperty("bans", out var bansEl) && bansEl.ValueKind == System.Text.Json.JsonValueKind.Array)
+                                if (banRoot.TryGetProperty("bans", out var bansEl) && bansEl.ValueKind == JsonValueKind.Array)
                                 {
                                     foreach (var b in bansEl.EnumerateArray())
                                         bans.Add(b.GetString() ?? "");
@@ -968,11 +968,11 @@ namespace EltaVo.Daemon
                         else
                         {
                             string banFilePath = Path.Combine(svPath, "ban.txt");
-                            if (System.IO.File.Exists(banFilePath))
-                                bans = System.IO.File.ReadAllLines(banFilePath).Where(l => !string.IsNullOrWhiteSpace(l)).ToList();
+                            if (File.Exists(banFilePath))
+                                bans = File.ReadAllLines(banFilePath).Where(l => !string.IsNullOrWhiteSpace(l)).ToList();
                         }
 
-                        return new ActionExecutionResult { Success = true, Message = "Bans list retrieved", Data = new { game = sTab?.Game, total = bans.Count, bans = bans } };
+                        return new ActionExecutionResult { Success = true, Message = "Bans list retrieved", Data = new { game = server?.Game, total = bans.Count, bans = bans } };
                     }
 
                 case "ADD_BAN":
@@ -983,21 +983,21 @@ namespace EltaVo.Daemon
 
                         if (!string.IsNullOrWhiteSpace(userToBan))
                         {
-                            if (System.IO.File.Exists(jsonPath))
+                            if (File.Exists(jsonPath))
                             {
-                                var cfgObj = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(jsonPath));
+                                var cfgObj = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(jsonPath));
                                 var banArray = cfgObj["bans"] as Newtonsoft.Json.Linq.JArray ?? new Newtonsoft.Json.Linq.JArray();
                                 if (!banArray.Any(t => t.ToString().Equals(userToBan, StringComparison.OrdinalIgnoreCase)))
                                 {
                                     banArray.Add(userToBan);
                                     cfgObj["bans"] = banArray;
-                                    System.IO.File.WriteAllText(jsonPath, cfgObj.ToString(Newtonsoft.Json.Formatting.Indented));
+                                    File.WriteAllText(jsonPath, cfgObj.ToString(Newtonsoft.Json.Formatting.Indented));
                                 }
                             }
                             else
                             {
                                 string banFilePath = Path.Combine(svPath, "ban.txt");
-                                System.IO.File.AppendAllLines(banFilePath, new[] { userToBan });
+                                File.AppendAllLines(banFilePath, new[] { userToBan });
                             }
                             return new ActionExecutionResult { Success = true, Message = $"Banned '{userToBan}' on server #{serverId}" };
                         }
@@ -1012,26 +1012,26 @@ namespace EltaVo.Daemon
 
                         if (!string.IsNullOrWhiteSpace(userToUnban))
                         {
-                            if (System.IO.File.Exists(jsonPath))
+                            if (File.Exists(jsonPath))
                             {
-                                var cfgObj = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(jsonPath));
+                                var cfgObj = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(jsonPath));
                                 if (cfgObj["bans"] is Newtonsoft.Json.Linq.JArray banArray)
                                 {
-                                    var tokenToRm = banArray.FirstOrDefault(t => t.ToString().Equals(userToUnban, StringComparison.OrdinalIgnoreCase));
-                                    if (tokenToRm != null)
+                                    var banEntry = banArray.FirstOrDefault(t => t.ToString().Equals(userToUnban, StringComparison.OrdinalIgnoreCase));
+                                    if (banEntry != null)
                                     {
-                                        banArray.Remove(tokenToRm);
-                                        System.IO.File.WriteAllText(jsonPath, cfgObj.ToString(Newtonsoft.Json.Formatting.Indented));
+                                        banArray.Remove(banEntry);
+                                        File.WriteAllText(jsonPath, cfgObj.ToString(Newtonsoft.Json.Formatting.Indented));
                                     }
                                 }
                             }
                             else
                             {
                                 string banFilePath = Path.Combine(svPath, "ban.txt");
-                                if (System.IO.File.Exists(banFilePath))
+                                if (File.Exists(banFilePath))
                                 {
-                                    var lines = System.IO.File.ReadAllLines(banFilePath).Where(l => !l.Equals(userToUnban, StringComparison.OrdinalIgnoreCase)).ToList();
-                                    System.IO.File.WriteAllLines(banFilePath, lines);
+                                    var lines = File.ReadAllLines(banFilePath).Where(l => !l.Equals(userToUnban, StringComparison.OrdinalIgnoreCase)).ToList();
+                                    File.WriteAllLines(banFilePath, lines);
                                 }
                             }
                             return new ActionExecutionResult { Success = true, Message = $"Unbanned '{userToUnban}' on server #{serverId}" };
@@ -1095,21 +1095,21 @@ namespace EltaVo.Daemon
 
                 case "GET_MODS":
                     {
-                        var serverServer = GameManager.Servers.FirstOrDefault(s => s.ID == serverId);
-                        if (serverServer == null)
+                        var server = GameManager.Servers.FirstOrDefault(s => s.ID == serverId);
+                        if (server == null)
                             return new ActionExecutionResult { Success = false, Message = $"Server #{serverId} not found" };
                         
-                        var modsList = new EltaVo.Functions.ModManager(serverId, serverServer.AppId).GetInstalledMods();
+                        var modsList = new ModManager(serverId, server.AppId).GetInstalledMods();
                         return new ActionExecutionResult { Success = true, Message = $"Mods retrieved", Data = new { total = modsList.Count, mods = modsList } };
                     }
 
                 case "UPDATE_MODS":
                     {
-                        var serverServer = GameManager.Servers.FirstOrDefault(s => s.ID == serverId);
-                        if (serverServer == null)
+                        var server = GameManager.Servers.FirstOrDefault(s => s.ID == serverId);
+                        if (server == null)
                             return new ActionExecutionResult { Success = false, Message = $"Server #{serverId} not found" };
                         
-                        int updatedCount = await new EltaVo.Functions.ModManager(serverId, serverServer.AppId).UpdateAllMods();
+                        int updatedCount = await new ModManager(serverId, server.AppId).UpdateAllMods();
                         return new ActionExecutionResult { Success = true, Message = $"Updated {updatedCount} mod(s)", Data = new { updatedCount = updatedCount } };
                     }
 

@@ -71,7 +71,7 @@ public static class ServerImporter
         // An empty ServerID means no free slot was assigned.
         if (string.IsNullOrEmpty(config.ServerID))
         {
-            return new ImportResult(false, null, $"Server limit reached ({100}).");
+            return new ImportResult(false, null, $"Server limit reached ({ServerConfig.MAX_SERVER}).");
         }
 
         // DayZ servers get their own import
@@ -184,8 +184,7 @@ public static class ServerImporter
                         gamePortStr = gamePort.ToString();
                         // The query port is the game port plus 24714, e.g. 2302 gives 27016,
                         // matching the defaults above.
-                        int queryPort = gamePort + 24714;
-                        queryPortStr = queryPort.ToString();
+                        queryPortStr = (gamePort + 24714).ToString();
                     }
                 }
             }
@@ -205,10 +204,10 @@ public static class ServerImporter
 
         try
         {
-            string serversDir = EltaVo.Functions.ServerPath.GetServers(config.ServerID, string.Empty, string.Empty);
-            string serverFilesDir = EltaVo.Functions.ServerPath.GetServersServerFiles(config.ServerID);
+            string serversDir = ServerPath.GetServers(config.ServerID, string.Empty, string.Empty);
+            string serverFilesDir = ServerPath.GetServersServerFiles(config.ServerID);
             Directory.CreateDirectory(serversDir);
-            Directory.CreateDirectory(EltaVo.Functions.ServerPath.GetServersConfigs(config.ServerID));
+            Directory.CreateDirectory(ServerPath.GetServersConfigs(config.ServerID));
 
             // A junction is only made when the source is not already the slot's own folder, which
             // would otherwise link a folder to itself.
@@ -267,7 +266,7 @@ public static class ServerImporter
         foreach (string port in new[] { req.Port, req.QueryPort })
         {
             // Ports must parse as integers in the range 1 to 65535; blank ports are allowed.
-            if (!string.IsNullOrWhiteSpace(port) && (!int.TryParse(port, out int valueInt) || valueInt < 1 || valueInt > 65535))
+            if (!string.IsNullOrWhiteSpace(port) && (!int.TryParse(port, out int portNumber) || portNumber < 1 || portNumber > 65535))
             {
                 return $"Port '{port}' must be a number between 1 and 65535.";
             }
@@ -494,8 +493,7 @@ public static class ServerImporter
                         {
                             int gamePort = gp.GetInt32();
                             port = gamePort.ToString();
-                            int qp = gamePort + 24714;
-                            queryPort = qp.ToString();
+                            queryPort = (gamePort + 24714).ToString();
                         }
                     }
                 }
@@ -599,12 +597,12 @@ public static class ServerImporter
         ServerConfig config = new ServerConfig();
         if (string.IsNullOrEmpty(config.ServerID))
         {
-            return new ImportResult(false, null, $"Server limit reached ({100}).");
+            return new ImportResult(false, null, $"Server limit reached ({ServerConfig.MAX_SERVER}).");
         }
 
-        string targetServerDir = EltaVo.Functions.ServerPath.GetServers(config.ServerID);
-        string targetConfigsDir = EltaVo.Functions.ServerPath.GetServersConfigs(config.ServerID);
-        string targetServerFiles = EltaVo.Functions.ServerPath.GetServersServerFiles(config.ServerID);
+        string targetServerDir = ServerPath.GetServers(config.ServerID);
+        string targetConfigsDir = ServerPath.GetServersConfigs(config.ServerID);
+        string targetServerFiles = ServerPath.GetServersServerFiles(config.ServerID);
 
         try
         {
