@@ -91,15 +91,15 @@ namespace EltaVo.Functions
                 return null;
 
             // Forge recipe: prefer StoreAppId from catalog
-            var merged = ServerForgeCatalog.FindByGame(gameName);
-            if (merged != null)
+            var recipe = ServerForgeCatalog.FindByGame(gameName);
+            if (recipe != null)
             {
                 // StoreAppId wins over CustomIconUrl. A recipe with neither falls through to the
                 // later steps.
-                if (!string.IsNullOrEmpty(merged.StoreAppId))
-                    return $"https://cdn.akamai.steamstatic.com/steam/apps/{merged.StoreAppId}/header.jpg";
-                if (!string.IsNullOrEmpty(merged.CustomIconUrl))
-                    return merged.CustomIconUrl;
+                if (!string.IsNullOrEmpty(recipe.StoreAppId))
+                    return $"https://cdn.akamai.steamstatic.com/steam/apps/{recipe.StoreAppId}/header.jpg";
+                if (!string.IsNullOrEmpty(recipe.CustomIconUrl))
+                    return recipe.CustomIconUrl;
             }
 
             foreach (var kv in SpecialGameIcons)
@@ -114,12 +114,12 @@ namespace EltaVo.Functions
             {
                 // The result is dynamic, so AppId is bound at run time. The catch leaves appId
                 // null when the object has no such member.
-                dynamic legacySrc = EltaVo.GameServer.Data.Class.Get(gameName, null, GameManager.PluginsList);
-                if (legacySrc != null)
+                dynamic gameServer = EltaVo.GameServer.Data.Class.Get(gameName, null, GameManager.PluginsList);
+                if (gameServer != null)
                 {
                     try
                     {
-                        appId = legacySrc.AppId;
+                        appId = gameServer.AppId;
                     }
                     catch { }
                 }
