@@ -114,7 +114,7 @@ namespace EltaVo.Functions
             {
                 // The result is dynamic, so AppId is bound at run time. The catch leaves appId
                 // null when the object has no such member.
-                dynamic gameServer = EltaVo.GameServer.Data.Class.Get(gameName, null, GameManager.PluginsList);
+                dynamic gameServer = Class.Get(gameName, null, GameManager.PluginsList);
                 if (gameServer != null)
                 {
                     try
@@ -132,7 +132,7 @@ namespace EltaVo.Functions
                 return $"https://cdn.akamai.steamstatic.com/steam/apps/{storeId}/header.jpg";
             }
 
-            string packPath = EltaVo.GameServer.Data.Icon.ResourceManager.GetString(gameName);
+            string packPath = Icon.ResourceManager.GetString(gameName);
             if (!string.IsNullOrEmpty(packPath))
                 return $"pack://application:,,,/telrovel-gsm;component/{packPath}";
             return null;
@@ -170,7 +170,7 @@ namespace EltaVo.Functions
             // Also reached when uriString is null or empty.
             if (!string.IsNullOrEmpty(fallbackGameName))
             {
-                string packPath = EltaVo.GameServer.Data.Icon.ResourceManager.GetString(fallbackGameName);
+                string packPath = Icon.ResourceManager.GetString(fallbackGameName);
                 if (!string.IsNullOrEmpty(packPath))
                 {
                     try

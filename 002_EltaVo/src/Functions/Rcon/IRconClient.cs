@@ -7,10 +7,10 @@ public interface IRconClient : IDisposable
     /// <summary>
     /// Returns whether the connection and authentication succeeded.
     /// </summary>
-    System.Threading.Tasks.Task<bool> ConnectAsync(string host, int port, string password, CancellationToken cancellationToken = default);
+    Task<bool> ConnectAsync(string host, int port, string password, CancellationToken cancellationToken = default);
     /// <summary>
     /// Returns the server's reply text.
     /// </summary>
-    System.Threading.Tasks.Task<string> SendCommandAsync(string command, CancellationToken cancellationToken = default);
+    Task<string> SendCommandAsync(string command, CancellationToken cancellationToken = default);
     void Disconnect();
 }
