@@ -136,14 +136,14 @@ namespace EltaVo.Functions
                         using var reader = p.StandardOutput;
                         var lineBuffer = new System.Text.StringBuilder();
                         var charBuffer = new char[256];
-                        int bytesRead;
+                        int charsRead;
 
                         // Standard output is read in raw character chunks instead of whole lines,
                         // because input prompts end without a newline and ReadLine would wait
                         // forever on them.
-                        while ((bytesRead = await reader.ReadAsync(charBuffer, 0, charBuffer.Length)) > 0)
+                        while ((charsRead = await reader.ReadAsync(charBuffer, 0, charBuffer.Length)) > 0)
                         {
-                            for (int i = 0; i < bytesRead; i++)
+                            for (int i = 0; i < charsRead; i++)
                             {
                                 char c = charBuffer[i];
                                 // Both CR and LF end a line, so a CRLF pair or a progress line
@@ -582,15 +582,15 @@ namespace EltaVo.Functions
                         if (keys.Length > 0)
                         {
                             hasKeys = true;
-                            string serverKeysDirRepair = Path.Combine(serverRoot, "keys");
+                            string serverKeysDir = Path.Combine(serverRoot, "keys");
                             // Listing also repairs keys, but only copies ones missing by file name
                             // and only when the keys folder already exists; it never replaces an
                             // existing key.
-                            if (Directory.Exists(serverKeysDirRepair))
+                            if (Directory.Exists(serverKeysDir))
                             {
                                 foreach (var k in keys)
                                 {
-                                    string destKey = Path.Combine(serverKeysDirRepair, Path.GetFileName(k));
+                                    string destKey = Path.Combine(serverKeysDir, Path.GetFileName(k));
                                     if (!File.Exists(destKey))
                                     {
                                         try { File.Copy(k, destKey, true); } catch { }
