@@ -26,7 +26,7 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
         InitializeComponent();
         ApplyInitialSettings();
         SetupTrayIcon();
-        Functions.ServerPath.CreateAndFixDirectories();
+        ServerPath.CreateAndFixDirectories();
         // Runs without being awaited so plugin loading and the uplink start do not block window
         // construction; failures only reach the debug output.
         _ = InitializeNodeServicesAsync();
@@ -34,15 +34,15 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
         // Start enabled bots
         try
         {
-            foreach (var botId in EltaVo.DiscordBot.Configs.GetBotIds())
+            foreach (var botId in Configs.GetBotIds())
             {
                 // Skips ids already present in GameManager.DiscordBots so a second window
                 // construction does not start a duplicate bot.
                 try
                 {
-                    if (EltaVo.DiscordBot.Configs.IsBotEnabled(botId) && !GameManager.DiscordBots.ContainsKey(botId))
+                    if (Configs.IsBotEnabled(botId) && !GameManager.DiscordBots.ContainsKey(botId))
                     {
-                        var bot = new EltaVo.DiscordBot.Bot(botId);
+                        var bot = new Bot(botId);
                         // The bot is registered before Start so it is in the collection that shutdown
                         // stops even if Start fails.
                         GameManager.DiscordBots[botId] = bot;
@@ -52,13 +52,13 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
                 catch (Exception ex)
                 {
                     // One failing bot is skipped; the later enabled bots still start.
-                    System.Diagnostics.Debug.WriteLine($"[DashboardWindow] Bot {botId} startup exception: {ex}");
+                    Debug.WriteLine($"[DashboardWindow] Bot {botId} startup exception: {ex}");
                 }
             }
         }
         catch (Exception ex)
         {
-            System.Diagnostics.Debug.WriteLine($"[DashboardWindow] Bot startup exception: {ex}");
+            Debug.WriteLine($"[DashboardWindow] Bot startup exception: {ex}");
         }
 
         // Every page is created once here; navigation reuses these instances, so page state
@@ -97,7 +97,7 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
         }
         catch (Exception ex)
         {
-            System.Diagnostics.Debug.WriteLine($"[DashboardWindow] Node service startup exception: {ex}");
+            Debug.WriteLine($"[DashboardWindow] Node service startup exception: {ex}");
         }
     }
 
@@ -199,7 +199,7 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
         }
         catch (Exception ex)
         {
-            System.Diagnostics.Debug.WriteLine($"[DashboardWindow] ApplyInitialSettings exception: {ex}");
+            Debug.WriteLine($"[DashboardWindow] ApplyInitialSettings exception: {ex}");
         }
     }
 
@@ -340,7 +340,7 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
             {
                 Icon = new System.Drawing.Icon(
                     System.Windows.Application.GetResourceStream(
-                        new System.Uri("pack://application:,,,/Images/BRAVANIA.ico")).Stream),
+                        new Uri("pack://application:,,,/Images/BRAVANIA.ico")).Stream),
                 Visible = true,
                 Text = "TELROVEL-GSM Command Center"
             };
@@ -353,7 +353,7 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
             {
                 try
                 {
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(AppConfig.GetDashboardLaunchUrl()) { UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo(AppConfig.GetDashboardLaunchUrl()) { UseShellExecute = true });
                 }
                 catch { }
             });
@@ -367,7 +367,7 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
         }
         catch (Exception ex)
         {
-            System.Diagnostics.Debug.WriteLine($"[DashboardWindow] SetupTrayIcon exception: {ex}");
+            Debug.WriteLine($"[DashboardWindow] SetupTrayIcon exception: {ex}");
         }
     }
 
