@@ -17,7 +17,7 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
     private readonly NavigationPageService _pageService;
     private System.Windows.Forms.NotifyIcon? _notifyIcon;
     private bool _isExplicitExit = false;
-    private bool _botsStopped = false;
+    private bool _shutdownStarted = false;
 
     public NavigationPageService PageService => _pageService;
 
@@ -280,10 +280,10 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
     {
         // Guards against running twice, since both the tray Exit item and a full window close can
         // start shutdown.
-        if (_botsStopped)
+        if (_shutdownStarted)
             return;
 
-        _botsStopped = true;
+        _shutdownStarted = true;
         // Set before Hide so that any close raised during shutdown skips the minimize-to-tray
         // branch.
         _isExplicitExit = true;
@@ -392,7 +392,7 @@ public partial class DashboardWindow : FluentWindow, INavigationWindow
                 _notifyIcon.Dispose();
             }
             // Full close: stop servers and bots before shutting down
-            if (!_botsStopped)
+            if (!_shutdownStarted)
             {
                 // The close is cancelled because stopping servers and bots is asynchronous;
                 // ShutdownGracefullyAsync ends the app through Application.Shutdown once they
