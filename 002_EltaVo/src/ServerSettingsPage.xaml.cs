@@ -637,8 +637,8 @@ namespace EltaVo
                     // The trailing backslash keeps the prefix match to this server's folder. A
                     // folder ending in "1" will not match executables under a folder ending in
                     // "10". Processes whose MainModule cannot be read are skipped.
-                    foreach (var p in Process.GetProcesses().Where(p_ => {
-                        try { return p_.MainModule.FileName.Contains(serverPath + "\\"); } catch { return false; }
+                    foreach (var p in Process.GetProcesses().Where(process => {
+                        try { return process.MainModule.FileName.Contains(serverPath + "\\"); } catch { return false; }
                     }).ToList())
                     {
                         try { p.Kill(); } catch { }
