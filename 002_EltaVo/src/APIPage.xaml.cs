@@ -54,8 +54,7 @@ namespace EltaVo
             // Reloads from WebhookManager into the same collection instance, so the binding stays
             // attached and the list matches the stored webhooks.
             _webhooks.Clear();
-            var list = WebhookManager.GetWebhooks();
-            foreach (var item in list)
+            foreach (var item in WebhookManager.GetWebhooks())
             {
                 _webhooks.Add(item);
             }

@@ -265,12 +265,10 @@ namespace EltaVo
         {
             try
             {
-                string url = AppConfig.GetDashboardLaunchUrl();
-                ProcessStartInfo psi = new ProcessStartInfo(url)
+                Process.Start(new ProcessStartInfo(AppConfig.GetDashboardLaunchUrl())
                 {
                     UseShellExecute = true
-                };
-                Process.Start(psi);
+                });
             }
             catch (Exception ex)
             {
