@@ -16,7 +16,7 @@ namespace EltaVo
         /// This is set only when an import succeeds, so it stays null if the window is cancelled.
         /// </summary>
         public string? ImportedServerId { get; private set; }
-        private List<EltaVo.Daemon.DiscoveredBravaniaServer> _discoveredServers = new();
+        private List<DiscoveredBravaniaServer> _discoveredServers = new();
 
         public ImportServerWindow()
         {

@@ -25,7 +25,7 @@ namespace EltaVo
     {
         private List<Row> _allGames = new List<Row>();
         private Row? _selectedGame = null;
-        private System.Diagnostics.Process? _installerProcess;
+        private Process? _installerProcess;
         public InstallServerWindow()
         {
             InitializeComponent();
@@ -58,7 +58,7 @@ namespace EltaVo
                 {
                     // The header image is fetched lazily by WPF. A bad URI or a failed download
                     // just leaves the thumbnail empty.
-                    lazyImage = new System.Windows.Media.Imaging.BitmapImage(new System.Uri($"https://cdn.akamai.steamstatic.com/steam/apps/{appId}/header.jpg"));
+                    lazyImage = new System.Windows.Media.Imaging.BitmapImage(new Uri($"https://cdn.akamai.steamstatic.com/steam/apps/{appId}/header.jpg"));
                 }
                 catch { }
                 results.Insert(0, new Row { Name = $"Custom Steam Server (Steam App {appId})", Image = lazyImage });
@@ -77,7 +77,7 @@ namespace EltaVo
             {
                 // A throwaway ServerConfig is enough here, because only the login flag is read.
                 // The real config is built at install time.
-                var gameServerData = EltaVo.GameServer.Data.Class.Get(_selectedGame.Name, new EltaVo.Functions.ServerConfig(), GameManager.PluginsList);
+                var gameServerData = GameServer.Data.Class.Get(_selectedGame.Name, new ServerConfig(), GameManager.PluginsList);
                 if (gameServerData != null)
                 {
                     bool isAnonymous = true;
@@ -117,7 +117,7 @@ namespace EltaVo
                 ServerNameBox.Text = "TELROVEL-GSM - Server #" + tempServerData.ServerID;
 
                 // Check Anonymous Login setting
-                var gameServerData = EltaVo.GameServer.Data.Class.Get(_selectedGame.Name, new EltaVo.Functions.ServerConfig(), GameManager.PluginsList);
+                var gameServerData = GameServer.Data.Class.Get(_selectedGame.Name, new ServerConfig(), GameManager.PluginsList);
                 bool isAnonymous = true;
                 if (gameServerData != null)
                 {
@@ -224,7 +224,7 @@ namespace EltaVo
 
             serverData.CreateServerDirectory();
 
-            var gameServerData = EltaVo.GameServer.Data.Class.Get(_selectedGame!.Name, serverData, GameManager.PluginsList);
+            var gameServerData = GameServer.Data.Class.Get(_selectedGame!.Name, serverData, GameManager.PluginsList);
 
             if (gameServerData == null)
             {
