@@ -194,19 +194,19 @@ namespace EltaVo
             // The server's file folder is created and test-written before anything is downloaded.
             // A permission problem then shows here with its reason, instead of as a failed
             // SteamCMD run.
-            string iniDir = ServerPath.GetServersServerFiles(serverData.ServerID);
+            string serverFilesDir = ServerPath.GetServersServerFiles(serverData.ServerID);
             
             // Ensure deep directory structure exists for Windows Permissions to be granted
-            if (!Directory.Exists(iniDir))
+            if (!Directory.Exists(serverFilesDir))
             {
-                Directory.CreateDirectory(iniDir);
+                Directory.CreateDirectory(serverFilesDir);
             }
-            Directory.CreateDirectory(iniDir);
+            Directory.CreateDirectory(serverFilesDir);
 
             // Permission Check (Probe Write with reason)
             try
             {
-                string testPath = Path.Combine(iniDir, "bravania_test.tmp");
+                string testPath = Path.Combine(serverFilesDir, "bravania_test.tmp");
                 File.WriteAllText(testPath, "test");
                 File.Delete(testPath);
             }
@@ -214,7 +214,7 @@ namespace EltaVo
             {
                 ProgressStatusLabel.Text = "Permission Error!";
                 InstallProgressBar.IsIndeterminate = false;
-                InstallLogTextBlock.Text += $"[ERROR] Access Denied to {iniDir}. Please run TELROVEL-GSM as Administrator." + Environment.NewLine;
+                InstallLogTextBlock.Text += $"[ERROR] Access Denied to {serverFilesDir}. Please run TELROVEL-GSM as Administrator." + Environment.NewLine;
                 InstallLogTextBlock.Text += $"[REASON] {ex.Message}" + Environment.NewLine;
                 // On this early return the steps stay as they are, with only Cancel to close the
                 // window. Next is shown again but has no handler for step 3.
@@ -481,7 +481,7 @@ namespace EltaVo
                     int count = 0;
                     // The file count is only used to choose the advisory. An unreadable folder
                     // counts as 0 files.
-                    try { count = Directory.GetFiles(iniDir, "*", SearchOption.AllDirectories).Length; } catch { }
+                    try { count = Directory.GetFiles(serverFilesDir, "*", SearchOption.AllDirectories).Length; } catch { }
                     
                     InstallLogTextBlock.Text += $"[ERROR] Validation failed after deployment. Found {count} files in the server directory." + Environment.NewLine;
                     
