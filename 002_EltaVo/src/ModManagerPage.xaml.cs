@@ -341,7 +341,7 @@ namespace EltaVo
                     if (!string.IsNullOrWhiteSpace(mod.WorkshopId))
                     {
                         var installResult = await _modManager.InstallMod(mod.WorkshopId, AppendInstallLog, UpdateInstallProgress, mod.FolderName);
-                        if (installResult.Item1) successCount++;
+                        if (installResult.Success) successCount++;
                     }
                     else
                     {
