@@ -416,8 +416,7 @@ namespace EltaVo
         /// </summary>
         private async Task PerformSearch()
         {
-            string query = TextBox_SearchMods.Text.Trim();
-            _activeQuery = query;
+            _activeQuery = TextBox_SearchMods.Text.Trim();
             _currentPage = 1;
             await LoadWorkshopCatalogAsync(1);
         }
