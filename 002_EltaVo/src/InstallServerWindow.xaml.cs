@@ -426,12 +426,12 @@ namespace EltaVo
                     await Task.WhenAll(outputTask, errorTask, waitTask);
                     try
                     {
-                        string vdfAppId = "";
-                        try { vdfAppId = gameServerData.AppId; } catch { }
-                        // An AppId getter that throws leaves vdfAppId as "", and finalize is still
+                        string moduleAppId = "";
+                        try { moduleAppId = gameServerData.AppId; } catch { }
+                        // An AppId getter that throws leaves moduleAppId as "", and finalize is still
                         // attempted with that value. A failure here never stops the validity check
                         // below.
-                        SteamCMD.FinalizeStagedDownloads(serverData.ServerID, vdfAppId);
+                        SteamCMD.FinalizeStagedDownloads(serverData.ServerID, moduleAppId);
                     }
                     catch { }
 
