@@ -25,7 +25,7 @@ namespace EltaVo
     {
         private List<Row> _allGames = new List<Row>();
         private Row? _selectedGame = null;
-        private System.Diagnostics.Process? _installerProcess;
+        private Process? _installerProcess;
         public InstallServerWindow()
         {
             InitializeComponent();
@@ -58,7 +58,7 @@ namespace EltaVo
                 {
                     // The header image is fetched lazily by WPF. A bad URI or a failed download
                     // just leaves the thumbnail empty.
-                    lazyImage = new System.Windows.Media.Imaging.BitmapImage(new System.Uri($"https://cdn.akamai.steamstatic.com/steam/apps/{appId}/header.jpg"));
+                    lazyImage = new System.Windows.Media.Imaging.BitmapImage(new Uri($"https://cdn.akamai.steamstatic.com/steam/apps/{appId}/header.jpg"));
                 }
                 catch { }
                 results.Insert(0, new Row { Name = $"Custom Steam Server (Steam App {appId})", Image = lazyImage });
@@ -77,7 +77,7 @@ namespace EltaVo
             {
                 // A throwaway ServerConfig is enough here, because only the login flag is read.
                 // The real config is built at install time.
-                var gameServerData = EltaVo.GameServer.Data.Class.Get(_selectedGame.Name, new EltaVo.Functions.ServerConfig(), GameManager.PluginsList);
+                var gameServerData = GameServer.Data.Class.Get(_selectedGame.Name, new ServerConfig(), GameManager.PluginsList);
                 if (gameServerData != null)
                 {
                     bool isAnonymous = true;
@@ -117,7 +117,7 @@ namespace EltaVo
                 ServerNameBox.Text = "TELROVEL-GSM - Server #" + tempServerData.ServerID;
 
                 // Check Anonymous Login setting
-                var gameServerData = EltaVo.GameServer.Data.Class.Get(_selectedGame.Name, new EltaVo.Functions.ServerConfig(), GameManager.PluginsList);
+                var gameServerData = GameServer.Data.Class.Get(_selectedGame.Name, new ServerConfig(), GameManager.PluginsList);
                 bool isAnonymous = true;
                 if (gameServerData != null)
                 {
@@ -194,19 +194,19 @@ namespace EltaVo
             // The server's file folder is created and test-written before anything is downloaded.
             // A permission problem then shows here with its reason, instead of as a failed
             // SteamCMD run.
-            string iniDir = ServerPath.GetServersServerFiles(serverData.ServerID);
+            string serverFilesDir = ServerPath.GetServersServerFiles(serverData.ServerID);
             
             // Ensure deep directory structure exists for Windows Permissions to be granted
-            if (!Directory.Exists(iniDir))
+            if (!Directory.Exists(serverFilesDir))
             {
-                Directory.CreateDirectory(iniDir);
+                Directory.CreateDirectory(serverFilesDir);
             }
-            Directory.CreateDirectory(iniDir);
+            Directory.CreateDirectory(serverFilesDir);
 
             // Permission Check (Probe Write with reason)
             try
             {
-                string testPath = Path.Combine(iniDir, "bravania_test.tmp");
+                string testPath = Path.Combine(serverFilesDir, "bravania_test.tmp");
                 File.WriteAllText(testPath, "test");
                 File.Delete(testPath);
             }
@@ -214,7 +214,7 @@ namespace EltaVo
             {
                 ProgressStatusLabel.Text = "Permission Error!";
                 InstallProgressBar.IsIndeterminate = false;
-                InstallLogTextBlock.Text += $"[ERROR] Access Denied to {iniDir}. Please run TELROVEL-GSM as Administrator." + Environment.NewLine;
+                InstallLogTextBlock.Text += $"[ERROR] Access Denied to {serverFilesDir}. Please run TELROVEL-GSM as Administrator." + Environment.NewLine;
                 InstallLogTextBlock.Text += $"[REASON] {ex.Message}" + Environment.NewLine;
                 // On this early return the steps stay as they are, with only Cancel to close the
                 // window. Next is shown again but has no handler for step 3.
@@ -224,7 +224,7 @@ namespace EltaVo
 
             serverData.CreateServerDirectory();
 
-            var gameServerData = EltaVo.GameServer.Data.Class.Get(_selectedGame!.Name, serverData, GameManager.PluginsList);
+            var gameServerData = GameServer.Data.Class.Get(_selectedGame!.Name, serverData, GameManager.PluginsList);
 
             if (gameServerData == null)
             {
@@ -426,12 +426,12 @@ namespace EltaVo
                     await Task.WhenAll(outputTask, errorTask, waitTask);
                     try
                     {
-                        string vdfAppId = "";
-                        try { vdfAppId = gameServerData.AppId; } catch { }
-                        // An AppId getter that throws leaves vdfAppId as "", and finalize is still
+                        string moduleAppId = "";
+                        try { moduleAppId = gameServerData.AppId; } catch { }
+                        // An AppId getter that throws leaves moduleAppId as "", and finalize is still
                         // attempted with that value. A failure here never stops the validity check
                         // below.
-                        SteamCMD.FinalizeStagedDownloads(serverData.ServerID, vdfAppId);
+                        SteamCMD.FinalizeStagedDownloads(serverData.ServerID, moduleAppId);
                     }
                     catch { }
 
@@ -481,7 +481,7 @@ namespace EltaVo
                     int count = 0;
                     // The file count is only used to choose the advisory. An unreadable folder
                     // counts as 0 files.
-                    try { count = Directory.GetFiles(iniDir, "*", SearchOption.AllDirectories).Length; } catch { }
+                    try { count = Directory.GetFiles(serverFilesDir, "*", SearchOption.AllDirectories).Length; } catch { }
                     
                     InstallLogTextBlock.Text += $"[ERROR] Validation failed after deployment. Found {count} files in the server directory." + Environment.NewLine;
                     

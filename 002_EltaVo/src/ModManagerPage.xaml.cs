@@ -341,7 +341,7 @@ namespace EltaVo
                     if (!string.IsNullOrWhiteSpace(mod.WorkshopId))
                     {
                         var installResult = await _modManager.InstallMod(mod.WorkshopId, AppendInstallLog, UpdateInstallProgress, mod.FolderName);
-                        if (installResult.Item1) successCount++;
+                        if (installResult.Success) successCount++;
                     }
                     else
                     {
@@ -416,8 +416,7 @@ namespace EltaVo
         /// </summary>
         private async Task PerformSearch()
         {
-            string query = TextBox_SearchMods.Text.Trim();
-            _activeQuery = query;
+            _activeQuery = TextBox_SearchMods.Text.Trim();
             _currentPage = 1;
             await LoadWorkshopCatalogAsync(1);
         }
