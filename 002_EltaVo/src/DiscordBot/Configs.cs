@@ -67,8 +67,8 @@ namespace EltaVo.DiscordBot
 
             string oldSuffix = GetKeySuffix(oldId);
             string newSuffix = GetKeySuffix(newId);
-            // Server slots run from 1 to GameManager.MAX_SERVER (100).
-            for (int i = 1; i <= 100; i++)
+            // Server slots run from 1 to GameManager.MAX_SERVER.
+            for (int i = 1; i <= GameManager.MAX_SERVER; i++)
             {
                 string path = ServerPath.GetServersConfigs(i.ToString(), "EltaVo.cfg");
                 var settings = KeyValueFile.Read(path);
