@@ -86,7 +86,7 @@ namespace EltaVo.DiscordBot
                             // fallback.
                             if (Interlocked.Exchange(ref _fallback4014Triggered, 1) == 0)
                             {
-                                Functions.Logger.Log(Functions.Logger.Type.DISCORD, $"[DiscordBot:{_botId}] Disallowed intent 4014 detected (Message Content Intent not toggled in Discord Developer Portal). Auto-falling back to AllUnprivileged...");
+                                Logger.Log(Logger.Type.DISCORD, $"[DiscordBot:{_botId}] Disallowed intent 4014 detected (Message Content Intent not toggled in Discord Developer Portal). Auto-falling back to AllUnprivileged...");
                                 
                                 try { await client.StopAsync(); } catch { }
                                 try { client.Dispose(); } catch { }
@@ -126,7 +126,7 @@ namespace EltaVo.DiscordBot
             }
             catch (Exception ex)
             {
-                Functions.Logger.LogError($"[DiscordBot:{_botId}] Login failed", ex, Functions.Logger.Type.DISCORD);
+                Logger.LogError($"[DiscordBot:{_botId}] Login failed", ex, Logger.Type.DISCORD);
                 // A login failure with the message-content intent gets one retry without that
                 // intent. Once the flag is set, the next failure returns false.
                 if (withMessageContent && Interlocked.Exchange(ref _fallback4014Triggered, 1) == 0)
@@ -140,7 +140,7 @@ namespace EltaVo.DiscordBot
 
         private async Task On_Bot_Ready()
         {
-            Functions.Logger.Log(Functions.Logger.Type.DISCORD, $"[DiscordBot:{_botId}] Bot is ONLINE as {_client!.CurrentUser.Username}#{_client.CurrentUser.Discriminator} (ID: {_client.CurrentUser.Id})");
+            Logger.Log(Logger.Type.DISCORD, $"[DiscordBot:{_botId}] Bot is ONLINE as {_client!.CurrentUser.Username}#{_client.CurrentUser.Discriminator} (ID: {_client.CurrentUser.Id})");
 
             // Cancel any existing background tasks
             _cancellationTokenSource?.Cancel();
@@ -247,7 +247,7 @@ namespace EltaVo.DiscordBot
             }
             catch (Exception ex)
             {
-                Functions.Logger.LogError($"[DiscordBot:{_botId}] Error locating dashboard channel", ex, Functions.Logger.Type.DISCORD);
+                Logger.LogError($"[DiscordBot:{_botId}] Error locating dashboard channel", ex, Logger.Type.DISCORD);
             }
 
             if (_dashboardTextChannel == null)
@@ -384,10 +384,10 @@ namespace EltaVo.DiscordBot
             }
         }
 
-        public async Task SendServerAlertAsync(string serverId, string eventTitle, string statusBadge, Discord.Color color)
+        public async Task SendServerAlertAsync(string serverId, string eventTitle, string statusBadge, Color color)
         {
             // Alerts are dropped, not queued, while the client is not connected.
-            if (_client == null || _client.ConnectionState != Discord.ConnectionState.Connected)
+            if (_client == null || _client.ConnectionState != ConnectionState.Connected)
             {
                 return;
             }
@@ -436,11 +436,11 @@ namespace EltaVo.DiscordBot
             }
             catch (Exception ex)
             {
-                Functions.Logger.Log(Functions.Logger.Type.DISCORD, $"[DiscordBot:{_botId}] Failed to send server alert for #{serverId}: {ex.Message}");
+                Logger.Log(Logger.Type.DISCORD, $"[DiscordBot:{_botId}] Failed to send server alert for #{serverId}: {ex.Message}");
             }
         }
 
-        public static void BroadcastServerAlert(string serverId, string eventTitle, string statusBadge, Discord.Color color)
+        public static void BroadcastServerAlert(string serverId, string eventTitle, string statusBadge, Color color)
         {
             foreach (var bot in GameManager.DiscordBots)
             {
@@ -480,7 +480,7 @@ namespace EltaVo.DiscordBot
             {
                 try
                 {
-                    Discord.EmbedBuilder offlineEmbed = new EmbedBuilder()
+                    EmbedBuilder offlineEmbed = new EmbedBuilder()
                         .WithAuthor(a => a.WithName("56K-GSM COMMAND CENTER • TELEMETRY OFFLINE"))
                         .WithTitle($"🔴 Host Node: {Environment.MachineName}")
                         .WithDescription($"```ini\n[NODE]    {Environment.MachineName,-16} STATUS = OFFLINE (DAEMON STOPPED)\n```")

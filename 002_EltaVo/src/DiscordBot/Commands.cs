@@ -40,7 +40,7 @@ namespace EltaVo.DiscordBot
             }
             catch (Exception ex)
             {
-                Functions.Logger.LogError($"[DiscordBot:{_botId}] Error during slash commands registration", ex, "DISCORD");
+                Logger.LogError($"[DiscordBot:{_botId}] Error during slash commands registration", ex, "DISCORD");
             }
         }
 
@@ -139,13 +139,13 @@ namespace EltaVo.DiscordBot
                 // array is removed from the guild. "send" is not registered here, so it is only
                 // reachable as a chat command.
                 await guild.BulkOverwriteApplicationCommandAsync(commands);
-                Functions.Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Registered {commands.Length} slash commands in guild: '{guild.Name}' ({guild.Id})");
+                Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Registered {commands.Length} slash commands in guild: '{guild.Name}' ({guild.Id})");
             }
             catch (Exception ex)
             {
                 // A failure is logged per guild and not rethrown, so the loop in
                 // RegisterSlashCommandsAsync carries on with the remaining guilds.
-                Functions.Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Could not register slash commands in '{guild.Name}': {ex.Message}");
+                Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Could not register slash commands in '{guild.Name}': {ex.Message}");
             }
         }
 
@@ -153,7 +153,7 @@ namespace EltaVo.DiscordBot
         {
             try
             {
-                Functions.Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Slash command '/{command.Data.Name}' executed by {command.User.Username}");
+                Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Slash command '/{command.Data.Name}' executed by {command.User.Username}");
 
                 if (!IsUserAuthorized(command.User))
                 {
@@ -275,7 +275,7 @@ namespace EltaVo.DiscordBot
             }
             catch (Exception ex)
             {
-                Functions.Logger.LogError($"[DiscordBot:{_botId}] Error processing slash command", ex, "DISCORD");
+                Logger.LogError($"[DiscordBot:{_botId}] Error processing slash command", ex, "DISCORD");
                 // The first RespondAsync may already have succeeded, in which case this second
                 // response can throw. That exception is swallowed.
                 try
@@ -321,7 +321,7 @@ namespace EltaVo.DiscordBot
             }
             catch (Exception ex)
             {
-                Functions.Logger.LogError($"[DiscordBot:{_botId}] Error during autocomplete", ex, "DISCORD");
+                Logger.LogError($"[DiscordBot:{_botId}] Error during autocomplete", ex, "DISCORD");
             }
         }
 
@@ -335,7 +335,7 @@ namespace EltaVo.DiscordBot
             bool isMentioned = message.MentionedUsers?.Any(u => u.Id == _client.CurrentUser.Id) ?? false;
             string cleanContent = message.Content?.Trim() ?? string.Empty;
 
-            Functions.Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Incoming message from '{message.Author.Username}' in #{message.Channel.Name}: '{cleanContent}' (isMentioned={isMentioned})");
+            Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Incoming message from '{message.Author.Username}' in #{message.Channel.Name}: '{cleanContent}' (isMentioned={isMentioned})");
 
             string prefix = Configs.GetBotPrefix(_botId);
             if (string.IsNullOrEmpty(prefix)) prefix = "!";
@@ -468,7 +468,7 @@ namespace EltaVo.DiscordBot
             string cmd = parts[0].ToLowerInvariant();
             string arg = parts.Length > 1 ? string.Join(" ", parts.Skip(1)).Trim() : null;
 
-            Functions.Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Executing prefix command: action='{cmd}', target='{arg}'");
+            Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Executing prefix command: action='{cmd}', target='{arg}'");
 
             switch (cmd)
             {
@@ -977,7 +977,7 @@ namespace EltaVo.DiscordBot
             {
                 // Send failures are logged, never thrown, so callers cannot tell whether a reply
                 // reached the channel.
-                Functions.Logger.LogError($"[DiscordBot] Failed to send message to channel {channel.Name}", ex, "DISCORD");
+                Logger.LogError($"[DiscordBot] Failed to send message to channel {channel.Name}", ex, "DISCORD");
             }
         }
 
