@@ -55,7 +55,7 @@ namespace EltaVo.Views
 
         public bool CompilationSucceeded { get; private set; } = false;
 
-        public ForgeCompilerWindow(ForgeRecipe recipe, System.Windows.Media.ImageSource? bannerImage = null)
+        public ForgeCompilerWindow(ForgeRecipe recipe, ImageSource? bannerImage = null)
         {
             InitializeComponent();
             _recipe = recipe ?? throw new ArgumentNullException(nameof(recipe));
@@ -595,7 +595,7 @@ namespace EltaVo.Views
             catch { }
         }
 
-        private void Combo_TxAdminMode_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void Combo_TxAdminMode_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // SelectionChanged can fire during InitializeComponent, before the button and the
             // recipe are set, so nulls are checked first.
