@@ -68,7 +68,7 @@ namespace EltaVo.DiscordBot
 
                 var client = new DiscordSocketClient(config);
                 _client = client;
-                client.Ready += On_Bot_Ready;
+                client.Ready += OnBotReady;
 
                 if (withMessageContent)
                 {
@@ -138,7 +138,7 @@ namespace EltaVo.DiscordBot
             return false;
         }
 
-        private async Task On_Bot_Ready()
+        private async Task OnBotReady()
         {
             Logger.Log(Logger.Type.DISCORD, $"[DiscordBot:{_botId}] Bot is ONLINE as {_client!.CurrentUser.Username}#{_client.CurrentUser.Discriminator} (ID: {_client.CurrentUser.Id})");
 
@@ -163,7 +163,7 @@ namespace EltaVo.DiscordBot
             _ = Task.Run(() => StartDiscordPresenceUpdate(token), token);
 
             // Start dynamic embed dashboard loop
-            _dashboardTask = Task.Run(() => StartDashBoardRefresh(token), token);
+            _dashboardTask = Task.Run(() => StartDashboardRefresh(token), token);
         }
 
         private async Task StartDiscordPresenceUpdate(CancellationToken token)
@@ -193,7 +193,7 @@ namespace EltaVo.DiscordBot
             }
         }
 
-        private async Task StartDashBoardRefresh(CancellationToken token)
+        private async Task StartDashboardRefresh(CancellationToken token)
         {
             string dashboardChannelString = Configs.GetDashboardChannel(_botId);
             // A missing or non-numeric dashboard channel turns the dashboard off for this session.
