@@ -344,8 +344,8 @@ namespace EltaVo.DiscordBot
 
             // Mentions arrive either as <@id> or, in the nickname form, as <@!id>. Both are
             // stripped.
-            string botMention1 = $"<@{_client.CurrentUser.Id}>";
-            string botMention2 = $"<@!{_client.CurrentUser.Id}>";
+            string botMention = $"<@{_client.CurrentUser.Id}>";
+            string botNicknameMention = $"<@!{_client.CurrentUser.Id}>";
 
             string[] knownCommands = new[] { "help", "commands", "list", "servers", "stats", "status", "start", "stop", "restart", "update", "backup", "send" };
 
@@ -353,7 +353,7 @@ namespace EltaVo.DiscordBot
             if (isMentioned)
             {
                 isCommand = true;
-                string stripped = cleanContent.Replace(botMention1, "").Replace(botMention2, "").Trim();
+                string stripped = cleanContent.Replace(botMention, "").Replace(botNicknameMention, "").Trim();
                 commandText = string.IsNullOrWhiteSpace(stripped) ? "help" : stripped;
             }
             else if (message.Channel is IDMChannel)
@@ -575,9 +575,9 @@ namespace EltaVo.DiscordBot
                     // Only the first token is the target here, so names with spaces cannot be used
                     // with send; digits or IDs can.
                     string sendId = parts[1];
-                    string rconCmd = string.Join(" ", parts.Skip(2));
+                    string consoleCommand = string.Join(" ", parts.Skip(2));
 
-                    var sendResult = ExecuteSendCommand(sendId, rconCmd);
+                    var sendResult = ExecuteSendCommand(sendId, consoleCommand);
                     if (sendResult.embed != null)
                     {
                         await SafeSendMessageAsync(message.Channel, null, sendResult.embed);
