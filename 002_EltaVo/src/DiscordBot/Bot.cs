@@ -522,8 +522,7 @@ namespace EltaVo.DiscordBot
 
         public static string GetProgressBar(double progress)
         {
-            string bar = GetCompactBar(progress, 12);
-            return "`[" + bar + "]`";
+            return "`[" + GetCompactBar(progress, 12) + "]`";
         }
     }
 }

@@ -173,8 +173,7 @@ namespace EltaVo.DiscordBot
                 // and stats.
                 string serverId = command.Data.Options?.FirstOrDefault(o => o.Name == "server_id")?.Value?.ToString();
 
-                string cmdName = command.Data.Name.ToLowerInvariant();
-                switch (cmdName)
+                switch (command.Data.Name.ToLowerInvariant())
                 {
                     case "help":
                         await command.RespondAsync(embed: BuildHelpEmbed(prefix));
@@ -185,8 +184,7 @@ namespace EltaVo.DiscordBot
                         break;
 
                     case "stats":
-                        var statsEmbed = await BuildStatsEmbedAsync();
-                        await command.RespondAsync(embed: statsEmbed);
+                        await command.RespondAsync(embed: await BuildStatsEmbedAsync());
                         break;
 
                     case "status":
