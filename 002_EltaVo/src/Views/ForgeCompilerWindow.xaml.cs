@@ -571,12 +571,12 @@ namespace EltaVo.Views
             // txAdmin mode is index 0 of the combo; headless is index 1.
             bool useTxAdmin = _recipe.SupportsTxAdmin && Combo_TxAdminMode.SelectedIndex == 0;
 
-            // Apply configurations to the ForgeCompiledServer engine & serverconfig.json
+            // Apply configurations to the ForgeCompiledServer engine & EltaVo.cfg
             _forgeServer.SetPort(finalPort);
             _forgeServer.ApplyGuidedSetup(licenseKey, clientPath, useTxAdmin);
 
             // The port is applied to the server object first so SetData below saves the same port
-            // that is written to serverconfig.json.
+            // that is written to the game's config file.
             _serverConfig.ServerIP = _serverConfig.GetIPAddress();
             _serverConfig.ServerPort = string.IsNullOrWhiteSpace(finalPort)
                 ? _serverConfig.GetAvailablePort(_forgeServer.Port, _forgeServer.PortIncrements)
@@ -660,7 +660,7 @@ namespace EltaVo.Views
                 return;
             }
 
-            // Save guided setup forms to serverconfig.json right now
+            // Save guided setup forms to EltaVo.cfg and the game's config file right now
             SaveCurrentSetupAndConfig();
 
             // Reload servers in GameManager list
