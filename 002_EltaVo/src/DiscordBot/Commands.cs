@@ -40,7 +40,7 @@ namespace EltaVo.DiscordBot
             }
             catch (Exception ex)
             {
-                Functions.Logger.LogError($"[DiscordBot:{_botId}] Error during slash commands registration", ex, "DISCORD");
+                Logger.LogError($"[DiscordBot:{_botId}] Error during slash commands registration", ex, "DISCORD");
             }
         }
 
@@ -139,13 +139,13 @@ namespace EltaVo.DiscordBot
                 // array is removed from the guild. "send" is not registered here, so it is only
                 // reachable as a chat command.
                 await guild.BulkOverwriteApplicationCommandAsync(commands);
-                Functions.Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Registered {commands.Length} slash commands in guild: '{guild.Name}' ({guild.Id})");
+                Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Registered {commands.Length} slash commands in guild: '{guild.Name}' ({guild.Id})");
             }
             catch (Exception ex)
             {
                 // A failure is logged per guild and not rethrown, so the loop in
                 // RegisterSlashCommandsAsync carries on with the remaining guilds.
-                Functions.Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Could not register slash commands in '{guild.Name}': {ex.Message}");
+                Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Could not register slash commands in '{guild.Name}': {ex.Message}");
             }
         }
 
@@ -153,7 +153,7 @@ namespace EltaVo.DiscordBot
         {
             try
             {
-                Functions.Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Slash command '/{command.Data.Name}' executed by {command.User.Username}");
+                Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Slash command '/{command.Data.Name}' executed by {command.User.Username}");
 
                 if (!IsUserAuthorized(command.User))
                 {
@@ -173,8 +173,7 @@ namespace EltaVo.DiscordBot
                 // and stats.
                 string serverId = command.Data.Options?.FirstOrDefault(o => o.Name == "server_id")?.Value?.ToString();
 
-                string cmdName = command.Data.Name.ToLowerInvariant();
-                switch (cmdName)
+                switch (command.Data.Name.ToLowerInvariant())
                 {
                     case "help":
                         await command.RespondAsync(embed: BuildHelpEmbed(prefix));
@@ -185,8 +184,7 @@ namespace EltaVo.DiscordBot
                         break;
 
                     case "stats":
-                        var statsEmbed = await BuildStatsEmbedAsync();
-                        await command.RespondAsync(embed: statsEmbed);
+                        await command.RespondAsync(embed: await BuildStatsEmbedAsync());
                         break;
 
                     case "status":
@@ -275,7 +273,7 @@ namespace EltaVo.DiscordBot
             }
             catch (Exception ex)
             {
-                Functions.Logger.LogError($"[DiscordBot:{_botId}] Error processing slash command", ex, "DISCORD");
+                Logger.LogError($"[DiscordBot:{_botId}] Error processing slash command", ex, "DISCORD");
                 // The first RespondAsync may already have succeeded, in which case this second
                 // response can throw. That exception is swallowed.
                 try
@@ -321,7 +319,7 @@ namespace EltaVo.DiscordBot
             }
             catch (Exception ex)
             {
-                Functions.Logger.LogError($"[DiscordBot:{_botId}] Error during autocomplete", ex, "DISCORD");
+                Logger.LogError($"[DiscordBot:{_botId}] Error during autocomplete", ex, "DISCORD");
             }
         }
 
@@ -335,7 +333,7 @@ namespace EltaVo.DiscordBot
             bool isMentioned = message.MentionedUsers?.Any(u => u.Id == _client.CurrentUser.Id) ?? false;
             string cleanContent = message.Content?.Trim() ?? string.Empty;
 
-            Functions.Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Incoming message from '{message.Author.Username}' in #{message.Channel.Name}: '{cleanContent}' (isMentioned={isMentioned})");
+            Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Incoming message from '{message.Author.Username}' in #{message.Channel.Name}: '{cleanContent}' (isMentioned={isMentioned})");
 
             string prefix = Configs.GetBotPrefix(_botId);
             if (string.IsNullOrEmpty(prefix)) prefix = "!";
@@ -344,8 +342,8 @@ namespace EltaVo.DiscordBot
 
             // Mentions arrive either as <@id> or, in the nickname form, as <@!id>. Both are
             // stripped.
-            string botMention1 = $"<@{_client.CurrentUser.Id}>";
-            string botMention2 = $"<@!{_client.CurrentUser.Id}>";
+            string botMention = $"<@{_client.CurrentUser.Id}>";
+            string botNicknameMention = $"<@!{_client.CurrentUser.Id}>";
 
             string[] knownCommands = new[] { "help", "commands", "list", "servers", "stats", "status", "start", "stop", "restart", "update", "backup", "send" };
 
@@ -353,7 +351,7 @@ namespace EltaVo.DiscordBot
             if (isMentioned)
             {
                 isCommand = true;
-                string stripped = cleanContent.Replace(botMention1, "").Replace(botMention2, "").Trim();
+                string stripped = cleanContent.Replace(botMention, "").Replace(botNicknameMention, "").Trim();
                 commandText = string.IsNullOrWhiteSpace(stripped) ? "help" : stripped;
             }
             else if (message.Channel is IDMChannel)
@@ -468,7 +466,7 @@ namespace EltaVo.DiscordBot
             string cmd = parts[0].ToLowerInvariant();
             string arg = parts.Length > 1 ? string.Join(" ", parts.Skip(1)).Trim() : null;
 
-            Functions.Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Executing prefix command: action='{cmd}', target='{arg}'");
+            Logger.Log("DISCORD", $"[DiscordBot:{_botId}] Executing prefix command: action='{cmd}', target='{arg}'");
 
             switch (cmd)
             {
@@ -575,9 +573,9 @@ namespace EltaVo.DiscordBot
                     // Only the first token is the target here, so names with spaces cannot be used
                     // with send; digits or IDs can.
                     string sendId = parts[1];
-                    string rconCmd = string.Join(" ", parts.Skip(2));
+                    string consoleCommand = string.Join(" ", parts.Skip(2));
 
-                    var sendResult = ExecuteSendCommand(sendId, rconCmd);
+                    var sendResult = ExecuteSendCommand(sendId, consoleCommand);
                     if (sendResult.embed != null)
                     {
                         await SafeSendMessageAsync(message.Channel, null, sendResult.embed);
@@ -977,7 +975,7 @@ namespace EltaVo.DiscordBot
             {
                 // Send failures are logged, never thrown, so callers cannot tell whether a reply
                 // reached the channel.
-                Functions.Logger.LogError($"[DiscordBot] Failed to send message to channel {channel.Name}", ex, "DISCORD");
+                Logger.LogError($"[DiscordBot] Failed to send message to channel {channel.Name}", ex, "DISCORD");
             }
         }
 
